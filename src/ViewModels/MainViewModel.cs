@@ -1,0 +1,2630 @@
+using System;
+using System.Collections.Generic;
+using System.Linq.Expressions;
+using System.Management;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Input;
+using System.Windows.Media;
+using WELRALIX_Tools;
+using log4net;
+using NAudio.CoreAudioApi;
+using NAudio.Wave;
+using NAudio.Wave.SampleProviders;
+using OpenHardwareMonitor.Hardware;
+using Splash.IO.PORTS;
+using BRIRIRO.Models;
+
+namespace BRIRIRO.ViewModels
+{
+    public class MainViewModel : BaseViewModel
+    {
+
+
+        private const int INDEX_SYS = 0;
+        private const int INDEX_LIGHT = 1;
+        private const int INDEX_FAN = 2;
+        private const int INDEX_QSMART = 3;
+        private static object locker = new object();
+        private static object cfgLocker = new object();
+
+
+        // Constructor
+
+        private MainWindow _win;
+        private ILog log;
+        System.Timers.Timer timerCpu;
+        private string _language = "en-US";
+
+       
+        public MainViewModel(MainWindow win, ILog logger)
+        {
+            _win = win;
+            this.log = logger;
+            TabSystemCommand = new RelayCommand(OnTabSystemCommandClicked);
+            TabLightCommand = new RelayCommand(OnTabLightCommandClicked);
+            TabFanCommand = new RelayCommand(OnTabFanCommandClicked);
+            TabQsmartCommand = new RelayCommand(OnTabQsmartCommandClicked);
+            MinCommand = new RelayCommand(OnMinCommandClicked);
+            CloseCommand = new RelayCommand(OnCloseCommandClicked);
+            InformationCommand = new RelayCommand(OnInfoCommandClicked);
+            LanguageCommand = new RelayCommand(OnLanguageCommandClicked);
+            LowCommand = new RelayCommand(OnLowCommandClicked);
+            MuteCommand = new RelayCommand(OnMuteCommandClicked);
+            NormalCommand = new RelayCommand(OnNormalCommandClicked);
+            HighCommand = new RelayCommand(OnHighCommandClicked);
+        }
+
+        public string Language
+        {
+            get { return _language; }
+            set
+            {
+                if (string.Equals(_language, value, StringComparison.Ordinal))
+                    return;
+                _language = value;
+                RaisePropertyChanged(() => Language); ;
+            }
+        }
+
+        private bool au;
+        public bool IsSmartWarningShowed
+        {
+            get { return au; }
+            set
+            {
+                if (au == value)
+                    return;
+                au = value;
+                RaisePropertyChanged(() => IsSmartWarningShowed);
+            }
+        }
+
+
+        private string av;
+        public string Version
+        {
+            get { return av; }
+            set
+            {
+                if (string.Equals(av, value, StringComparison.Ordinal))
+                    return;
+                av = value;
+                RaisePropertyChanged(() => Version);
+            }
+        }
+
+        bool _isMusicModeChecked;
+        public bool IsMusicModeChecked
+        {
+            get { return _isMusicModeChecked; }
+            set
+            {
+                if (_isMusicModeChecked == value)
+                    return;
+                _isMusicModeChecked = value;
+                RaisePropertyChanged(() => IsMusicModeChecked); ;
+
+                // Entering music mode greys out the effect controls and sends light mode 0x10 with
+                // the current colour and speed before audio capture starts.
+                if (_isMusicModeChecked)
+                {
+                    ApplyEffectUI(false, false);
+                    // HexColorValue is expected to be RRGGBB. For example "FF8000" gives r=255,
+                    // g=128, b=0.
+                    int r = DataHelper.ConvertHexString2D2(HexColorValue.Substring(0, 2));
+                    int g = DataHelper.ConvertHexString2D2(HexColorValue.Substring(2, 2));
+                    int b = DataHelper.ConvertHexString2D2(HexColorValue.Substring(4, 2));
+                    LightMode sendPacket = new LightMode(0x10, 0, (byte)r, (byte)g, (byte)b, (byte)Speed);
+                    SendIm(sendPacket);
+                    OnMusicModeStartClicked();
+                }
+                else
+                {
+                    OnMusicModeStopClicked();
+                    // Turning music off re-sends the selected effect so the lights return to it.
+                    ChangeEffect(EffectIndex);
+                }
+            }
+        }
+
+
+
+
+        #region Ui Bind
+
+        private SolidColorBrush aw;
+        public SolidColorBrush Fan1Fg1
+        {
+            get { return aw; }
+            set
+            {
+                if (Equals(aw, value))
+                    return;
+                aw = value;
+                RaisePropertyChanged(() => Fan1Fg1);
+            }
+        }
+
+        private SolidColorBrush ax;
+        public SolidColorBrush Fan1Fg2
+        {
+            get { return ax; }
+            set
+            {
+                if (Equals(ax, value))
+                    return;
+                ax = value;
+                RaisePropertyChanged(() => Fan1Fg2);
+            }
+        }
+
+        private SolidColorBrush ay;
+        public SolidColorBrush Fan2Fg1
+        {
+            get { return ay; }
+            set
+            {
+                if (Equals(ay, value))
+                    return;
+                ay = value;
+                RaisePropertyChanged(() => Fan2Fg1);
+            }
+        }
+
+        private SolidColorBrush az;
+        public SolidColorBrush Fan2Fg2
+        {
+            get { return az; }
+            set
+            {
+                if (Equals(az, value))
+                    return;
+                az = value;
+                RaisePropertyChanged(() => Fan2Fg2);
+            }
+        }
+
+        private SolidColorBrush bb;
+        public SolidColorBrush Fan3Fg1
+        {
+            get { return bb; }
+            set
+            {
+                if (Equals(bb, value))
+                    return;
+                bb = value;
+                RaisePropertyChanged(() => Fan3Fg1);
+            }
+        }
+
+        private SolidColorBrush bc;
+        public SolidColorBrush Fan3Fg2
+        {
+            get { return bc; }
+            set
+            {
+                if (Equals(bc, value))
+                    return;
+                bc = value;
+                RaisePropertyChanged(() => Fan3Fg2);
+            }
+        }
+
+        private SolidColorBrush bd;
+        public SolidColorBrush Fan4Fg1
+        {
+            get { return bd; }
+            set
+            {
+                if (Equals(bd, value))
+                    return;
+                bd = value;
+                RaisePropertyChanged(() => Fan4Fg1);
+            }
+        }
+
+        private SolidColorBrush be;
+        public SolidColorBrush Fan4Fg2
+        {
+            get { return be; }
+            set
+            {
+                if (Equals(be, value))
+                    return;
+                be = value;
+                RaisePropertyChanged(() => Fan4Fg2);
+            }
+        }
+
+        private SolidColorBrush bf;
+        public SolidColorBrush Fan5Fg1
+        {
+            get { return bf; }
+            set
+            {
+                if (Equals(bf, value))
+                    return;
+                bf = value;
+                RaisePropertyChanged(() => Fan5Fg1);
+            }
+        }
+
+        private SolidColorBrush bg;
+        public SolidColorBrush Fan5Fg2
+        {
+            get { return bg; }
+            set
+            {
+                if (Equals(bg, value))
+                    return;
+                bg = value;
+                RaisePropertyChanged(() => Fan5Fg2);
+            }
+        }
+
+        private SolidColorBrush bh;
+        public SolidColorBrush Fan6Fg1
+        {
+            get { return bh; }
+            set
+            {
+                if (Equals(bh, value))
+                    return;
+                bh = value;
+                RaisePropertyChanged(() => Fan6Fg1);
+            }
+        }
+
+        private SolidColorBrush bi;
+        public SolidColorBrush Fan6Fg2
+        {
+            get { return bi; }
+            set
+            {
+                if (Equals(bi, value))
+                    return;
+                bi = value;
+                RaisePropertyChanged(() => Fan6Fg2);
+            }
+        }
+
+        private SolidColorBrush bj;
+        public SolidColorBrush Fan7Fg1
+        {
+            get { return bj; }
+            set
+            {
+                if (Equals(bj, value))
+                    return;
+                bj = value;
+                RaisePropertyChanged(() => Fan7Fg1);
+            }
+        }
+
+        private SolidColorBrush bk;
+        public SolidColorBrush Fan7Fg2
+        {
+            get { return bk; }
+            set
+            {
+                if (Equals(bk, value))
+                    return;
+                bk = value;
+                RaisePropertyChanged(() => Fan7Fg2);
+            }
+        }
+
+        private SolidColorBrush bl;
+        public SolidColorBrush Fan8Fg1
+        {
+            get { return bl; }
+            set
+            {
+                if (Equals(bl, value))
+                    return;
+                bl = value;
+                RaisePropertyChanged(() => Fan8Fg1);
+            }
+        }
+
+        private SolidColorBrush bm;
+        public SolidColorBrush Fan8Fg2
+        {
+            get { return bm; }
+            set
+            {
+                if (Equals(bm, value))
+                    return;
+                bm = value;
+                RaisePropertyChanged(() => Fan8Fg2);
+            }
+        }
+
+
+
+        private Visibility bn;
+        public Visibility VisFan1
+        {
+            get { return bn; }
+            set
+            {
+                if (bn == value)
+                    return;
+                bn = value;
+                RaisePropertyChanged(() => VisFan1);
+            }
+        }
+
+        private Visibility bo;
+        public Visibility VisFan2
+        {
+            get { return bo; }
+            set
+            {
+                if (bo == value)
+                    return;
+                bo = value;
+                RaisePropertyChanged(() => VisFan2);
+            }
+        }
+
+        private Visibility bp;
+        public Visibility VisFan3
+        {
+            get { return bp; }
+            set
+            {
+                if (bp == value)
+                    return;
+                bp = value;
+                RaisePropertyChanged(() => VisFan3);
+            }
+        }
+
+        private Visibility bq;
+        public Visibility VisFan4
+        {
+            get { return bq; }
+            set
+            {
+                if (bq == value)
+                    return;
+                bq = value;
+                RaisePropertyChanged(() => VisFan4);
+            }
+        }
+
+        private Visibility br;
+        public Visibility VisFan5
+        {
+            get { return br; }
+            set
+            {
+                if (br == value)
+                    return;
+                br = value;
+                RaisePropertyChanged(() => VisFan5);
+            }
+        }
+
+        private Visibility bs;
+        public Visibility VisFan6
+        {
+            get { return bs; }
+            set
+            {
+                if (bs == value)
+                    return;
+                bs = value;
+                RaisePropertyChanged(() => VisFan6);
+            }
+        }
+
+        private Visibility bt;
+        public Visibility VisFan7
+        {
+            get { return bt; }
+            set
+            {
+                if (bt == value)
+                    return;
+                bt = value;
+                RaisePropertyChanged(() => VisFan7);
+            }
+        }
+
+        private Visibility bu;
+        public Visibility VisFan8
+        {
+            get { return bu; }
+            set
+            {
+                if (bu == value)
+                    return;
+                bu = value;
+                RaisePropertyChanged(() => VisFan8);
+            }
+        }
+
+        private int bv;
+        public int Fan1
+        {
+            get { return bv; }
+            set
+            {
+                if (bv == value)
+                    return;
+                bv = value;
+                RaisePropertyChanged(() => Fan1);
+            }
+        }
+
+        private int bw;
+        public int Fan2
+        {
+            get { return bw; }
+            set
+            {
+                if (bw == value)
+                    return;
+                bw = value;
+                RaisePropertyChanged(() => Fan2);
+            }
+        }
+
+        private int bx;
+        public int Fan3
+        {
+            get { return bx; }
+            set
+            {
+                if (bx == value)
+                    return;
+                bx = value;
+                RaisePropertyChanged(() => Fan3);
+            }
+        }
+
+        private int bz;
+        public int Fan4
+        {
+            get { return bz; }
+            set
+            {
+                if (bz == value)
+                    return;
+                bz = value;
+                RaisePropertyChanged(() => Fan4);
+            }
+        }
+
+        private int ca;
+        public int Fan5
+        {
+            get { return ca; }
+            set
+            {
+                if (ca == value)
+                    return;
+                ca = value;
+                RaisePropertyChanged(() => Fan5);
+            }
+        }
+
+        private int cb;
+        public int Fan6
+        {
+            get { return cb; }
+            set
+            {
+                if (cb == value)
+                    return;
+                cb = value;
+                RaisePropertyChanged(() => Fan6);
+            }
+        }
+
+        private int cc;
+        public int Fan7
+        {
+            get { return cc; }
+            set
+            {
+                if (cc == value)
+                    return;
+                cc = value;
+                RaisePropertyChanged(() => Fan7);
+            }
+        }
+
+        private int cd;
+        public int Fan8
+        {
+            get { return cd; }
+            set
+            {
+                if (cd == value)
+                    return;
+                cd = value;
+                RaisePropertyChanged(() => Fan8);
+            }
+        }
+
+        private bool ce;
+        public bool rbLowChecked
+        {
+            get { return ce; }
+            set
+            {
+                if (ce == value)
+                    return;
+                ce = value;
+                RaisePropertyChanged(() => rbLowChecked);
+            }
+        }
+        private bool cf;
+        public bool rbMuteChecked
+        {
+            get { return cf; }
+            set
+            {
+                if (cf == value)
+                    return;
+                cf = value;
+                RaisePropertyChanged(() => rbMuteChecked);
+            }
+        }
+        private bool cg;
+        public bool rbNormalChecked
+        {
+            get { return cg; }
+            set
+            {
+                if (cg == value)
+                    return;
+                cg = value;
+                RaisePropertyChanged(() => rbNormalChecked);
+            }
+        }
+        private bool ch;
+        public bool rbHighChecked
+        {
+            get { return ch; }
+            set
+            {
+                if (ch == value)
+                    return;
+                ch = value;
+                RaisePropertyChanged(() => rbHighChecked);
+            }
+        }
+
+        private int _fanSpeedIndex;
+        public int FanSpeedIndex
+        {
+            get
+            {
+                return _fanSpeedIndex;
+            }
+            set
+            {
+                if (_fanSpeedIndex == value)
+                    return;
+
+                // Only 1..4 are applied. Any other value leaves the index unchanged. Each level
+                // sets its own radio flag; the others are not cleared here and rely on the
+                // radio-button group in the view.
+                switch (value)
+                {
+                    case 1:
+                        {
+                            rbLowChecked = true;
+                            _fanSpeedIndex = value;
+                            RaisePropertyChanged(() => FanSpeedIndex);
+                            break;
+                        }
+                    case 2:
+                        {
+                            rbMuteChecked = true;
+                            _fanSpeedIndex = value;
+                            RaisePropertyChanged(() => FanSpeedIndex);
+                            break;
+                        }
+                    case 3:
+                        {
+                            rbNormalChecked = true;
+                            _fanSpeedIndex = value;
+                            RaisePropertyChanged(() => FanSpeedIndex);
+                            break;
+                        }
+
+                    case 4:
+                        {
+                            rbHighChecked = true;
+                            _fanSpeedIndex = value;
+                            RaisePropertyChanged(() => FanSpeedIndex);
+                            break;
+                        }
+                }
+            }
+        }
+
+        private int ci;
+        public int OldFanSpeedIndex
+        {
+            get { return ci; }
+            set
+            {
+                if (ci == value)
+                    return;
+                ci = value;
+                RaisePropertyChanged(() => OldFanSpeedIndex);
+            }
+        }
+
+
+        private string cj;
+        public string FanSpeed1
+        {
+            get { return cj; }
+            set
+            {
+                if (string.Equals(cj, value, StringComparison.Ordinal))
+                    return;
+                cj = value;
+                RaisePropertyChanged(() => FanSpeed1);
+            }
+        }
+
+
+        private string ck;
+        public string FanSpeed2
+        {
+            get { return ck; }
+            set
+            {
+                if (string.Equals(ck, value, StringComparison.Ordinal))
+                    return;
+                ck = value;
+                RaisePropertyChanged(() => FanSpeed2);
+            }
+        }
+
+
+        private string cl;
+        public string FanSpeed3
+        {
+            get { return cl; }
+            set
+            {
+                if (string.Equals(cl, value, StringComparison.Ordinal))
+                    return;
+                cl = value;
+                RaisePropertyChanged(() => FanSpeed3);
+            }
+        }
+
+
+        private string cm;
+        public string FanSpeed4
+        {
+            get { return cm; }
+            set
+            {
+                if (string.Equals(cm, value, StringComparison.Ordinal))
+                    return;
+                cm = value;
+                RaisePropertyChanged(() => FanSpeed4);
+            }
+        }
+
+
+        private string cn;
+        public string FanSpeed5
+        {
+            get { return cn; }
+            set
+            {
+                if (string.Equals(cn, value, StringComparison.Ordinal))
+                    return;
+                cn = value;
+                RaisePropertyChanged(() => FanSpeed5);
+            }
+        }
+
+
+        private string co;
+        public string FanSpeed6
+        {
+            get { return co; }
+            set
+            {
+                if (string.Equals(co, value, StringComparison.Ordinal))
+                    return;
+                co = value;
+                RaisePropertyChanged(() => FanSpeed6);
+            }
+        }
+
+
+        private string cp;
+        public string FanSpeed7
+        {
+            get { return cp; }
+            set
+            {
+                if (string.Equals(cp, value, StringComparison.Ordinal))
+                    return;
+                cp = value;
+                RaisePropertyChanged(() => FanSpeed7);
+            }
+        }
+
+
+        private string cq;
+        public string FanSpeed8
+        {
+            get { return cq; }
+            set
+            {
+                if (string.Equals(cq, value, StringComparison.Ordinal))
+                    return;
+                cq = value;
+                RaisePropertyChanged(() => FanSpeed8);
+            }
+        }
+
+
+        private bool cr;
+        public bool EnableColor
+        {
+            get { return cr; }
+            set
+            {
+                if (cr == value)
+                    return;
+                cr = value;
+                RaisePropertyChanged(() => EnableColor);
+            }
+        }
+
+        private bool cs;
+        public bool EnableSpeed
+        {
+            get { return cs; }
+            set
+            {
+                if (cs == value)
+                    return;
+                cs = value;
+                RaisePropertyChanged(() => EnableSpeed);
+            }
+        }
+
+
+        private float ct;
+        public float ColorOpacity
+        {
+            get { return ct; }
+            set
+            {
+                if (ct == value)
+                    return;
+                ct = value;
+                RaisePropertyChanged(() => ColorOpacity);
+            }
+        }
+
+        private float cu;
+        public float SpeedOpacity
+        {
+            get { return cu; }
+            set
+            {
+                if (cu == value)
+                    return;
+                cu = value;
+                RaisePropertyChanged(() => SpeedOpacity);
+            }
+        }
+
+        private bool tempDisableMusic = false;
+
+        private bool _isSmart;
+        public bool IsSmart
+        {
+            get
+            {
+                return _isSmart;
+            }
+            set
+            {
+                if (_isSmart == value)
+                    return;
+                _isSmart = value;
+                RaisePropertyChanged(() => IsSmart);
+
+                // Leaving smart mode: clear the smart indicators, resume music mode if smart mode
+                // had paused it, restore the user's effect, then put back the manual fan level
+                // saved in OldFanSpeedIndex.
+                if (!_isSmart)
+                {
+                    SetQSmartFanStatus((byte)(0));
+
+                    if (tempDisableMusic)
+                    {
+                        tempDisableMusic = false;
+                        IsMusicModeChecked = true;
+                    }
+                    ChangeEffect(EffectIndex);
+                    // Spaces the effect packet apart from the status packet that follows. The
+                    // background sender keeps only the newest packet queued within its 100 ms
+                    // window, so the restored effect may still be dropped.
+                    Thread.Sleep(100);
+
+                    FanSpeedIndex = this.OldFanSpeedIndex;
+                    log.Debug(string.Format("set Fan type : {0}", this.FanSpeedIndex));
+
+                    SystemStatus sp = new SystemStatus((byte)CpuTemp, (byte)GpuTemp, (byte)HddTemp, (byte)FanSpeedIndex, ConvertSmart(IsSmart));
+                    Send(sp);
+                }
+                else
+                {
+                    // Music mode and smart mode both drive the lights, so music is turned off and
+                    // tempDisableMusic remembers to turn it back on later.
+                    if (IsMusicModeChecked)
+                    {
+                        tempDisableMusic = true;
+                        IsMusicModeChecked = false;
+                    }
+
+                    // The manual fan buttons show no selection while smart mode chooses the level.
+                    rbLowChecked = rbHighChecked = rbNormalChecked = rbMuteChecked = false;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Maps a fan level to the smart-mode indicators. 0 clears all of them, 1 (low) has no
+        /// indicator and leaves them unchanged, and 2/3/4 light mute, normal and high.
+        /// </summary>
+        private void SetQSmartFanStatus(byte index)
+        {
+            switch (index)
+            {
+                case 0:
+                    SmartMute = SmartNormal = SmartHigh = false;
+                    break;
+                case 1:
+                    break;
+                case 2:
+                    SmartMute = true;
+                    SmartHigh = SmartNormal = false;
+                    break;
+                case 3:
+                    SmartNormal = true;
+                    SmartHigh = SmartMute = false;
+                    break;
+                case 4:
+                    SmartHigh = true;
+                    SmartMute = SmartNormal = false;
+                    break;
+            }
+        }
+
+
+
+        private bool cv;
+        public bool SmartMute
+        {
+            get { return cv; }
+            set
+            {
+                if (cv == value)
+                    return;
+                cv = value;
+                RaisePropertyChanged(() => SmartMute);
+            }
+        }
+
+        private bool cw;
+        public bool SmartNormal
+        {
+            get { return cw; }
+            set
+            {
+                if (cw == value)
+                    return;
+                cw = value;
+                RaisePropertyChanged(() => SmartNormal);
+            }
+        }
+
+
+        private bool cx;
+        public bool SmartHigh
+        {
+            get { return cx; }
+            set
+            {
+                if (cx == value)
+                    return;
+                cx = value;
+                RaisePropertyChanged(() => SmartHigh);
+            }
+        }
+
+        private string cy;
+        public string Info
+        {
+            get { return cy; }
+            set
+            {
+                if (string.Equals(cy, value, StringComparison.Ordinal))
+                    return;
+                cy = value;
+                RaisePropertyChanged(() => Info);
+            }
+        }
+
+        private string cz;
+        public string DebugInfo
+        {
+            get { return cz; }
+            set
+            {
+                if (string.Equals(cz, value, StringComparison.Ordinal))
+                    return;
+                cz = value;
+                RaisePropertyChanged(() => DebugInfo);
+            }
+        }
+
+        private string da;
+        public string MyText
+        {
+            get { return da; }
+            set
+            {
+                if (string.Equals(da, value, StringComparison.Ordinal))
+                    return;
+                da = value;
+                RaisePropertyChanged(() => MyText);
+            }
+        }
+
+        private int _tabIndex;
+        public int MyTabSelectedIndex
+        {
+            get { return _tabIndex; }
+            set
+            {
+                if (_tabIndex == value)
+                    return;
+                _tabIndex = value;
+                RaisePropertyChanged(() => MyTabSelectedIndex);
+
+                switch (_tabIndex)
+                {
+                    case INDEX_SYS:
+                        OnTabSystemCommandClicked();
+                        break;
+                    case INDEX_LIGHT:
+                        OnTabLightCommandClicked();
+                        break;
+                    case INDEX_FAN:
+                        OnTabFanCommandClicked();
+                        break;
+                    case INDEX_QSMART:
+                        OnTabQsmartCommandClicked();
+                        break;
+                }
+            }
+        }
+
+        private ImageSource db;
+        public ImageSource ImgBg
+        {
+            get { return db; }
+            set
+            {
+                if (Equals(db, value))
+                    return;
+                db = value;
+                RaisePropertyChanged(() => ImgBg);
+            }
+        }
+
+        private int dc;
+        public int CpuTemp
+        {
+            get { return dc; }
+            set
+            {
+                if (dc == value)
+                    return;
+                dc = value;
+                RaisePropertyChanged(() => CpuTemp);
+            }
+        }
+
+        private int dd;
+        public int GpuTemp
+        {
+            get { return dd; }
+            set
+            {
+                if (dd == value)
+                    return;
+                dd = value;
+                RaisePropertyChanged(() => GpuTemp);
+            }
+        }
+
+
+        private int de;
+        public int HddTemp
+        {
+            get { return de; }
+            set
+            {
+                if (de == value)
+                    return;
+                de = value;
+                RaisePropertyChanged(() => HddTemp);
+            }
+        }
+
+        private List<MyModel> df;
+        public List<MyModel> MyModels
+        {
+            get { return df; }
+            set
+            {
+                if (Equals(df, value))
+                    return;
+                df = value;
+                RaisePropertyChanged(() => MyModels);
+            }
+        }
+
+
+
+        private int _speed = 20;
+        public int Speed
+        {
+            get { return _speed; }
+            set
+            {
+                if (_speed == value)
+                    return;
+                _speed = value;
+                RaisePropertyChanged(() => Speed);
+
+                int r = DataHelper.ConvertHexString2D2(HexColorValue.Substring(0, 2));
+                int g = DataHelper.ConvertHexString2D2(HexColorValue.Substring(2, 2));
+                int b = DataHelper.ConvertHexString2D2(HexColorValue.Substring(4, 2));
+                // The light packet is queued rather than sent at once, so dragging the speed
+                // control collapses into a single write by the background sender. The mode byte is
+                // EffectIndex + 1, which matches the mapping in ChangeEffect (index 0 -> 0x01 ...
+                // 14 -> 0x0F).
+                LightMode sendPacket = new LightMode((byte)(EffectIndex + 1), 0, (byte)r, (byte)g, (byte)b, (byte)_speed);
+                lock (locker)
+                {
+                    _sendPackets.Enqueue(sendPacket);
+                }
+            }
+        }
+
+        private int dg;
+        public int Brightness
+        {
+            get { return dg; }
+            set
+            {
+                if (dg == value)
+                    return;
+                dg = value;
+                RaisePropertyChanged(() => Brightness);
+            }
+        }
+
+        /// <summary>
+        /// 255 is a start value that no real index can equal, so the first load always reaches
+        /// ChangeEffect.
+        /// </summary>
+        private int _effectIndex = 255;
+        public int EffectIndex
+        {
+            get
+            {
+                // Negative values are rejected in the setter, so this guard only catches a bad
+                // backing value.
+                if (_effectIndex < 0)
+                    throw new ApplicationException("EffectIndex error");
+
+                return _effectIndex;
+            }
+            set
+            {
+                if (_effectIndex == value)
+                    return;
+
+                // Negative values are ignored silently. Values above 14 are stored, but
+                // ChangeEffect then sends mode 0.
+                if (value >= 0)
+                {
+                    _effectIndex = value;
+                    RaisePropertyChanged(() => EffectIndex);
+                    ChangeEffect(value);
+                }
+            }
+        }
+
+        private string _hexColorValue = "ffffff";
+        public string HexColorValue
+        {
+            get { return _hexColorValue; }
+            set
+            {
+                if (string.Equals(_hexColorValue, value, StringComparison.Ordinal))
+                    return;
+
+                // Null or empty input is ignored, which keeps the Substring calls below from
+                // throwing.
+                if (string.IsNullOrEmpty(value))
+                    return;
+
+                _hexColorValue = value;
+                RaisePropertyChanged(() => HexColorValue); ;
+                // The value must hold at least six hex characters as RRGGBB. For example "1CBFF4"
+                // gives r=28, g=191, b=244. A shorter string throws in Substring, and this happens
+                // after the new value is already stored and announced.
+                int r = DataHelper.ConvertHexString2D2(HexColorValue.Substring(0, 2));
+                int g = DataHelper.ConvertHexString2D2(HexColorValue.Substring(2, 2));
+                int b = DataHelper.ConvertHexString2D2(HexColorValue.Substring(4, 2));
+                log.Debug("set hex to " + value);
+                if (EnableColor)
+                {
+
+                    // The colour is pushed only when the current effect uses a colour (EnableColor
+                    // is set by ApplyEffectUI). Otherwise the value is only stored and goes out
+                    // with the next effect or speed change.
+                    LightMode sendPacket = new LightMode((byte)(EffectIndex + 1), 0, (byte)r, (byte)g, (byte)b, (byte)_speed);
+                    lock (locker)
+                    {
+                        _sendPackets.Enqueue(sendPacket);
+                    }
+                }
+
+            }
+        }
+
+        private ICommand dh;
+        public ICommand LanguageCommand
+        {
+            get { return dh; }
+            set
+            {
+                if (Equals(dh, value))
+                    return;
+                dh = value;
+                RaisePropertyChanged(() => LanguageCommand);
+            }
+        }
+
+        private void OnLanguageCommandClicked()
+        {
+            // The language toggles between exactly two cultures. Any stored value other than
+            // "zh-CN" switches to Chinese.
+            Language = this.Language == "zh-CN" ? "en-US" : "zh-CN";
+
+            _win?.LoadLanguages(Language);
+            // Reloads the current tab's background, since the images are stored in per-language
+            // folders.
+            switch (MyTabSelectedIndex)
+            {
+                case INDEX_SYS:
+                    OnTabSystemCommandClicked();
+                    break;
+                case INDEX_LIGHT:
+                    OnTabLightCommandClicked();
+                    break;
+                case INDEX_FAN:
+                    OnTabFanCommandClicked();
+                    break;
+                case INDEX_QSMART:
+                    OnTabQsmartCommandClicked();
+                    break;
+                default: break;
+            }
+
+            MyModels = this.Language == "zh-CN" ? _listModels[1] : _listModels[0];
+        }
+
+
+
+
+        private ICommand di;
+        public ICommand TabSystemCommand
+        {
+            get { return di; }
+            set
+            {
+                if (Equals(di, value))
+                    return;
+                di = value;
+                RaisePropertyChanged(() => TabSystemCommand); ;
+            }
+        }
+
+        private void OnTabSystemCommandClicked()
+        {
+            ImgBg = ApplicationHelper.GetImage(string.Format("Assets/Images/{0}/tabSystem.png", Language));
+            IsSmartWarningShowed = false;
+        }
+
+        private ICommand dj;
+        public ICommand TabLightCommand
+        {
+            get { return dj; }
+            set
+            {
+                if (Equals(dj, value))
+                    return;
+                dj = value;
+                RaisePropertyChanged(() => TabLightCommand); ;
+            }
+        }
+
+        private void OnTabLightCommandClicked()
+        {
+            ImgBg = ApplicationHelper.GetImage(string.Format("Assets/Images/{0}/tabLight.png", Language));
+            IsSmartWarningShowed = IsSmart;
+        }
+
+        private ICommand dk;
+        public ICommand TabFanCommand
+        {
+            get { return dk; }
+            set
+            {
+                if (Equals(dk, value))
+                    return;
+                dk = value;
+                RaisePropertyChanged(() => TabFanCommand); ;
+            }
+        }
+
+        private void OnTabFanCommandClicked()
+        {
+            ImgBg = ApplicationHelper.GetImage(string.Format("Assets/Images/{0}/tabFan.png", Language));
+            IsSmartWarningShowed = IsSmart;
+
+            Send(new FanStatus());
+        }
+
+        private ICommand dl;
+        public ICommand TabQsmartCommand
+        {
+            get { return dl; }
+            set
+            {
+                if (Equals(dl, value))
+                    return;
+                dl = value;
+                RaisePropertyChanged(() => TabQsmartCommand); ;
+            }
+        }
+
+        private void OnTabQsmartCommandClicked()
+        {
+            ImgBg = ApplicationHelper.GetImage(string.Format("Assets/Images/{0}/tabQsmart.png", Language));
+            IsSmartWarningShowed = false;
+        }
+
+
+        private ICommand dm;
+        public ICommand MinCommand
+        {
+            get { return dm; }
+            set
+            {
+                if (Equals(dm, value))
+                    return;
+                dm = value;
+                RaisePropertyChanged(() => MinCommand);
+            }
+        }
+
+        private void OnMinCommandClicked()
+        {
+            ApplicationHelper.Instance.MainWin.WindowState = WindowState.Minimized;
+        }
+
+
+        private ICommand dn;
+        public ICommand CloseCommand
+        {
+            get { return dn; }
+            set
+            {
+                if (Equals(dn, value))
+                    return;
+                dn = value;
+                RaisePropertyChanged(() => CloseCommand); ;
+            }
+        }
+
+        private void OnCloseCommandClicked()
+        {
+            // Stops the background sender loop. The flag is static, so it is shared by all
+            // instances.
+            _isClosed = true;
+            OnMusicModeStopClicked();
+            SaveDefaultProfile();
+            log.Info("Close application.");
+            // Gives the sender and the thread pool a moment to write the music-off packet before
+            // the window closes.
+            Thread.Sleep(100);
+            ApplicationHelper.Instance.MainWin.Close();
+        }
+
+
+        private ICommand dp;
+        public ICommand InformationCommand
+        {
+            get { return dp; }
+            set
+            {
+                if (Equals(dp, value))
+                    return;
+                dp = value;
+                RaisePropertyChanged(() => InformationCommand); ;
+            }
+        }
+
+        private void OnInfoCommandClicked()
+        {
+            Send(new VersionCmd());
+            // The device version comes from the VersionCmd reply. It arrives asynchronously, so
+            // this box can still show the previous value.
+            MessageBox.Show("版本信息是(" + AppVer + ")-(" + Version + ")");
+        }
+
+        private ICommand dq;
+        public ICommand LowCommand
+        {
+            get { return dq; }
+            set
+            {
+                if (Equals(dq, value))
+                    return;
+                dq = value;
+                RaisePropertyChanged(() => LowCommand);
+            }
+        }
+
+        private void OnLowCommandClicked()
+        {
+            if (!IsSmart)
+            {
+                // OldFanSpeedIndex keeps the manual choice so it can be restored after leaving
+                // smart mode. Only fan-button clicks save the fan level to the profile.
+                OldFanSpeedIndex = FanSpeedIndex = 1;
+                Send(new SystemStatus((byte)CpuTemp, (byte)GpuTemp, (byte)HddTemp, (byte)FanSpeedIndex, ConvertSmart(IsSmart)));
+                SaveProfile("", true);
+            }
+        }
+
+        private ICommand dr;
+        public ICommand MuteCommand
+        {
+            get { return dr; }
+            set
+            {
+                if (Equals(dr, value))
+                    return;
+                dr = value;
+                RaisePropertyChanged(() => MuteCommand);
+            }
+        }
+
+        private void OnMuteCommandClicked()
+        {
+            if (!IsSmart)
+            {
+                OldFanSpeedIndex = FanSpeedIndex = 2;
+                Send(new SystemStatus((byte)CpuTemp, (byte)GpuTemp, (byte)HddTemp, (byte)FanSpeedIndex, ConvertSmart(IsSmart)));
+                SaveProfile("", true);
+            }
+        }
+
+        private ICommand ds;
+        public ICommand NormalCommand
+        {
+            get { return ds; }
+            set
+            {
+                if (Equals(ds, value))
+                    return;
+                ds = value;
+                RaisePropertyChanged(() => NormalCommand);
+            }
+        }
+
+        private void OnNormalCommandClicked()
+        {
+            if (!IsSmart)
+            {
+                OldFanSpeedIndex = FanSpeedIndex = 3;
+                Send(new SystemStatus((byte)CpuTemp, (byte)GpuTemp, (byte)HddTemp, (byte)FanSpeedIndex, ConvertSmart(IsSmart)));
+                SaveProfile("", true);
+            }
+        }
+
+        private ICommand dt;
+        public ICommand HighCommand
+        {
+            get { return dt; }
+            set
+            {
+                if (Equals(dt, value))
+                    return;
+                dt = value;
+                RaisePropertyChanged(() => HighCommand);
+            }
+        }
+
+        private void OnHighCommandClicked()
+        {
+            if (!IsSmart)
+            {
+                OldFanSpeedIndex = FanSpeedIndex = 4;
+                Send(new SystemStatus((byte)CpuTemp, (byte)GpuTemp, (byte)HddTemp, (byte)FanSpeedIndex, ConvertSmart(IsSmart)));
+                SaveProfile("", true);
+            }
+        }
+
+        public byte ConvertSmart(bool smart)
+        {
+            if (smart)
+                return (byte)(1);
+            else
+                return (byte)(0);
+        }
+        #endregion
+
+        #region function
+        /// <summary>
+        /// load profile
+        /// </summary>
+        public void LoadDefaultProfile()
+        {
+            LoadProfile("");
+        }
+
+        private void LoadProfile(string preKey)
+        {
+            // Settings keys are preKey followed by the property name, for example "Language". The
+            // defaults apply when a key is absent.
+            string lang = DataHelper.LoadAppSettings(preKey + DataHelper.GetMemberName(() => Language), "en-US");
+            if (!string.IsNullOrEmpty(lang))
+            {
+                Language = lang;
+            }
+
+            string strEffectIndex =
+                    DataHelper.LoadAppSettings(preKey + DataHelper.GetMemberName(() => EffectIndex), "0");
+            if (!string.IsNullOrEmpty(strEffectIndex))
+            {
+                // int.Parse throws on a stored value that is not a number.
+                int iEffectIndex = int.Parse(strEffectIndex);
+                EffectIndex = iEffectIndex;
+            }
+
+            string strSpeed =
+                DataHelper.LoadAppSettings(preKey + DataHelper.GetMemberName(() => Speed), "50");
+            if (!string.IsNullOrEmpty(strSpeed))
+            {
+                Speed = int.Parse(strSpeed);
+            }
+
+            string colorString =
+                DataHelper.LoadAppSettings(preKey + DataHelper.GetMemberName(() => HexColorValue), "FFFFFF");
+            if (!string.IsNullOrEmpty(colorString))
+            {
+                HexColorValue = colorString;
+            }
+
+            string oldFanType =
+                DataHelper.LoadAppSettings(preKey + DataHelper.GetMemberName(() => OldFanSpeedIndex), "3");
+            if (!string.IsNullOrEmpty(oldFanType))
+            {
+                // The manual fan level is restored both as the current level and as the level to
+                // return to after smart mode.
+                FanSpeedIndex = OldFanSpeedIndex = int.Parse(oldFanType);
+            }
+            SolidColorBrush c = DataHelper.ConvertColorString2Brush(HexColorValue);
+            log.Debug(string.Format("Load profile {0} speed: {1} , EffectIndex: {2}, R:{3} G:{4} B:{5} Lang: {6} Fan type: {7}", preKey, Speed, EffectIndex, c.Color.R, c.Color.G, c.Color.B, Language, FanSpeedIndex));
+        }
+
+        /// <summary>
+        /// Save profile
+        /// </summary>
+        private void SaveDefaultProfile()
+        {
+            SaveProfile("", false);
+        }
+
+        /// <summary>
+        /// Called from the UI thread and from timer ticks, so the writes are serialised under
+        /// cfgLocker. The fan level is written only when saveFanStyle is true, so smart-mode levels
+        /// are never persisted.
+        /// </summary>
+        private void SaveProfile(string preKey, bool saveFanStyle)
+        {
+            lock (cfgLocker)
+            {
+
+                DataHelper.SaveAppSettings(preKey + DataHelper.GetMemberName(() => EffectIndex), EffectIndex.ToString());
+                DataHelper.SaveAppSettings(preKey + DataHelper.GetMemberName(() => HexColorValue), HexColorValue);
+                DataHelper.SaveAppSettings(preKey + DataHelper.GetMemberName(() => Speed), Speed.ToString());
+                DataHelper.SaveAppSettings(preKey + DataHelper.GetMemberName(() => Language), Language);
+                if (saveFanStyle)
+                {
+                    DataHelper.SaveAppSettings(preKey + DataHelper.GetMemberName(() => OldFanSpeedIndex), OldFanSpeedIndex.ToString());
+                    log.Debug(string.Format("Save Fan type: {0}", this.OldFanSpeedIndex));
+                }
+                var c = DataHelper.ConvertColorString2Brush(HexColorValue);
+
+                log.Debug(string.Format("Save profile {0} speed: {1} , EffectIndex: {2}, R:{3} G:{4} B:{5} Lang: {6} ", preKey, Speed, EffectIndex, c.Color.R, c.Color.G, c.Color.B, Language));
+            }
+        }
+        #endregion function
+
+        #region Qsmart
+
+        private WasapiLoopbackCapture CaptureInstance;
+        private SampleChannel sampleChannel;
+        private MeteringSampleProvider meteringSampleProvider;
+
+        /// <summary>
+        /// Captures system audio output through WASAPI loopback. The pre-volume meter reports
+        /// levels that are sent to the hub as MusicModeCmd.
+        /// </summary>
+        private void OnMusicModeStartClicked()
+        {
+            CaptureInstance = new WasapiLoopbackCapture();
+            CaptureInstance.DataAvailable += CaptureInstance_DataAvailable;
+            CaptureInstance.RecordingStopped += CaptureInstance_RecordingStopped;
+
+            WaveInProvider waveIn = new WaveInProvider(CaptureInstance);
+
+            sampleChannel = new SampleChannel(waveIn);
+            sampleChannel.PreVolumeMeter += SampleChannel_PreVolumeMeter;
+            meteringSampleProvider = new MeteringSampleProvider(sampleChannel);
+
+            CaptureInstance.StartRecording();
+            log.Info("Start recording.");
+        }
+
+        const int LOWLIMIT = 60;
+        const int HIGHLIMIT = 90;
+
+
+        private void SampleChannel_PreVolumeMeter(object sender, StreamVolumeEventArgs e)
+        {
+            // The peak of the first channel is scaled to 0..100. For example 0.734 becomes 73. A
+            // peak above 1.0 above 2.55 makes Convert.ToByte throw.
+            double v = Math.Floor(e.MaxSampleValues[0] * 100);
+            log.Debug(string.Format("v: {0}", v));
+            byte val = Convert.ToByte(v);
+
+            Send(new MusicModeCmd((byte)2, new byte[] { 0x00, val }));
+        }
+
+        private void CaptureInstance_RecordingStopped(object sender, StoppedEventArgs e)
+        {
+            CaptureInstance.Dispose();
+        }
+
+        private void CaptureInstance_DataAvailable(object sender, WaveInEventArgs e)
+        {
+            if (e.BytesRecorded > 0)
+            {
+                // The buffer is sized in bytes rather than samples, so it is larger than a Read
+                // call needs. Reading through the metering provider is what raises PreVolumeMeter.
+                float[] buffer = new float[e.BytesRecorded];
+                if (meteringSampleProvider != null)
+                {
+                    meteringSampleProvider.Read(buffer, 0, e.BytesRecorded);
+                }
+            }
+            else
+            {
+                //send off command
+                Send(new MusicModeCmd((byte)0));
+            }
+        }
+
+        /// <summary>
+        /// The off packet is queued before capture stops, and the capture object is disposed in
+        /// RecordingStopped.
+        /// </summary>
+        private void OnMusicModeStopClicked()
+        {
+            Send(new MusicModeCmd((byte)0));
+            CaptureInstance?.StopRecording();
+        }
+        private void LoadDefaultLanguage()
+        {
+            ImgBg = ApplicationHelper.GetImage(string.Format("Assets/Images/{0}/tabSystem.png", Language));
+            _win.LoadLanguages(Language);
+        }
+        /// <summary>
+        /// Maps list index 0..14 to device mode 0x01..0x0F and enables the speed and colour
+        /// controls to suit each effect. Index 14, the last entry, disables both. An unknown index
+        /// sends mode 0.
+        /// </summary>
+        private void ChangeEffect(int index)
+        {
+            log.Debug(string.Format("Change effect {0}", index));
+            byte iMode = 0;
+            switch (index)
+            {
+                case 0:
+                    iMode = 0x01;
+                    ApplyEffectUI(false, true);
+                    break;
+                case 1:
+                    iMode = 0x02;
+                    ApplyEffectUI(true, true);
+                    break;
+                case 2:
+                    iMode = 0x03;
+                    ApplyEffectUI(true, false);
+                    break;
+                case 3:
+                    iMode = 0x04;
+                    ApplyEffectUI(true, true);
+                    break;
+                case 4:
+                    iMode = 0x05;
+                    ApplyEffectUI(true, true);
+                    break;
+                case 5:
+                    iMode = 0x06;
+                    ApplyEffectUI(true, false);
+                    break;
+                case 6:
+                    iMode = 0x07;
+                    ApplyEffectUI(true, false);
+                    break;
+                case 7:
+                    iMode = 0x08;
+                    ApplyEffectUI(true, true);
+                    break;
+                case 8:
+                    iMode = 0x09;
+                    ApplyEffectUI(true, true);
+                    break;
+                case 9:
+                    iMode = 0x0A;
+                    ApplyEffectUI(true, false);
+                    break;
+                case 10:
+                    iMode = 0x0B;
+                    ApplyEffectUI(true, false);
+                    break;
+                case 11:
+                    iMode = 0x0C;
+                    ApplyEffectUI(true, true);
+                    break;
+                case 12:
+                    iMode = 0x0D;
+                    ApplyEffectUI(true, true);
+                    break;
+                case 13:
+                    iMode = 0x0E;
+                    ApplyEffectUI(true, false);
+                    break;
+                case 14:
+                    iMode = 0x0F;
+                    ApplyEffectUI(false, false);
+                    break;
+                default: break;
+            }
+
+            int r = DataHelper.ConvertHexString2D2(HexColorValue.Substring(0, 2));
+            int g = DataHelper.ConvertHexString2D2(HexColorValue.Substring(2, 2));
+            int b = DataHelper.ConvertHexString2D2(HexColorValue.Substring(4, 2));
+
+            LightMode sendPacket = new LightMode(iMode, 0, (byte)r, (byte)g, (byte)b, (byte)Speed);
+            Send(sendPacket);
+        }
+
+        private void ApplyEffectUI(bool enable_speed, bool enable_color)
+        {
+            EnableSpeed = enable_speed;
+            EnableColor = enable_color;
+            // Disabled controls are dimmed rather than hidden: 0.3 opacity for colour and 0.2 for
+            // speed.
+            ColorOpacity = EnableColor ? 1.0f : 0.3f;
+            SpeedOpacity = EnableSpeed ? 1.0f : 0.2f;
+        }
+
+        #endregion Qsmart
+
+        #region Settings
+        List<MyModel>[] _listModels = new List<MyModel>[] {new List<MyModel>()
+                {
+                    new MyModel()
+                    {
+                        Text = "Static             "
+                    },
+                    new MyModel()
+                    {
+                        Text = "Breathing          "
+                    },
+                    new MyModel()
+                    {
+                        Text = "Color Cycle        "
+                    },
+                    new MyModel()
+                    {
+                        Text = "Strobing           "
+                    },
+                    new MyModel()
+                    {
+                        Text = "Start              "
+                    },
+                    new MyModel()
+                    {
+                        Text = "Rainbow            "
+                    },
+                    new MyModel()
+                    {
+                        Text = "Colorful Happy     "
+                    },
+                    new MyModel()
+                    {
+                        Text = "Order Happy        "
+                    },
+                    new MyModel()
+                    {
+                        Text = "Left And Right     "
+                    },
+                    new MyModel()
+                    {
+                        Text = "Colorful Chasing   "
+                    },
+                    new MyModel()
+                    {
+                        Text = "Rainbow water      "
+                    },
+                    new MyModel()
+                    {
+                        Text = "Superposition      "
+                    },
+                    new MyModel()
+                    {
+                        Text = "Comet              "
+                    },
+                    new MyModel()
+                    {
+                        Text = "Spectrum           "
+                    },
+                    new MyModel()
+                    {
+                        Text = "Turn off the light "
+                    },
+                },
+                new List<MyModel>()
+                {
+                    new MyModel()
+                    {
+                        Text = "静态单色            "
+                    },
+                    new MyModel()
+                    {
+                        Text = "呼吸模式            "
+                    },
+                    new MyModel()
+                    {
+                        Text = "多色循环            "
+                    },
+                    new MyModel()
+                    {
+                        Text = "单色爆闪            "
+                    },
+                    new MyModel()
+                    {
+                        Text = "星光闪烁            "
+                    },
+                    new MyModel()
+                    {
+                        Text = "彩虹模式            "
+                    },
+                    new MyModel()
+                    {
+                        Text = "七彩跑马            "
+                    },
+                    new MyModel()
+                    {
+                        Text = "顺序跑马            "
+                    },
+                    new MyModel()
+                    {
+                        Text = "左右交错            "
+                    },
+                    new MyModel()
+                    {
+                        Text = "七彩追逐            "
+                    },
+                    new MyModel()
+                    {
+                        Text = "彩虹流水            "
+                    },
+                    new MyModel()
+                    {
+                        Text = "灯光叠加            "
+                    },
+                    new MyModel()
+                    {
+                        Text = "彗星拖尾            "
+                    },
+                    new MyModel()
+                    {
+                        Text = "彩色光谱            "
+                    },
+                    new MyModel()
+                    {
+                        Text = "关闭灯条系统        "
+                    },
+                }
+        };
+
+        /// <summary>
+        /// Effect list indexes 0, 1, 3, 6, 7, 10 and 11.
+        /// </summary>
+        private readonly int[] handTypeIndex = new int[] { 0, 1, 3, 6, 7, 10, 11 };
+        #endregion Settings
+
+
+        #region Usb
+
+        /// <summary>
+        /// Matches the device's PnP id, for example "VID_0483&amp;PID_5750".
+        /// </summary>
+        private string CheckFormatString { get { return string.Format("VID_{0}&PID_{1}", this.VID, this.PID); } }
+
+        private string AppVer
+        {
+            get
+            {
+                var assembly = System.Reflection.Assembly.GetExecutingAssembly();
+                var appVer = System.Diagnostics.FileVersionInfo.GetVersionInfo(assembly.Location).FileVersion;
+                var fileVer = assembly.GetName().Version.ToString();
+                return "app ver:" + fileVer + " - file ver:" + appVer;
+            }
+        }
+
+        private byte GetMode()
+        {
+            byte iMode = (byte)(EffectIndex + 1); ;
+            return iMode;
+        }
+
+        public bool Init()
+        {
+            log.Info("Start init.  " + AppVer);
+
+            // Runs the update check off the startup path. When the check takes the second
+            // callback, the whole application shuts down.
+            Task.Factory.StartNew(async () =>
+            {
+                LibSys.Updater.ServiceURI = "http://update.example/app/version";
+                await LibSys.Updater.CheckForEnable(System.Windows.Application.ResourceAssembly.ManifestModule.Assembly.GetName().Version, () => { /* this is for enabled but not updated, so we ignore */ },
+                        () => { System.Windows.Application.Current.Shutdown(); });
+            });
+
+            // Watches USB insert and remove events, polled every 1.5 seconds, so the connection
+            // icon and the device handle follow the hub.
+            myUSB.AddUSBEventWatcher(USBEventHandler, USBEventHandler, new TimeSpan(0, 0, 0, 1, 500));
+
+            _hid.DataReceived += Myhid_DataReceived;
+            _protocol = new Protocol();
+
+            CmdSpeedUp cmdSpeedUp = new CmdSpeedUp();
+            cmdSpeedUp.Work = new DelegateCommand(o =>
+            {
+                byte[] result = o as byte[];
+                if (result != null)
+                {
+                    int payload = result[5];
+                }
+            });
+            _protocol.Register(cmdSpeedUp);
+
+            UnpackCmdFan cmdFan = new UnpackCmdFan();
+            cmdFan.Work = new DelegateCommand(o =>
+            {
+                try
+                {
+                    byte[] result = o as byte[];
+                    if (result != null)
+                    {
+                        // Byte 4 carries the hub's current fan level (1..4). It is applied to
+                        // FanSpeedIndex only outside smart mode, so the timer's temperature-driven
+                        // choice is not overwritten.
+                        int btnStatus = result[4];
+
+                        // Bytes 8..15 hold one status value per fan, from fan 1 to fan 8. SetFan
+                        // ignores any value above 4.
+                        int t = 8;
+                        int tFan1 = result[t++];
+                        int tFan2 = result[t++];
+                        int tFan3 = result[t++];
+                        int tFan4 = result[t++];
+                        int tFan5 = result[t++];
+                        int tFan6 = result[t++];
+                        int tFan7 = result[t++];
+                        int tFan8 = result[t++];
+
+                        // Fan speeds are 16-bit little-endian pairs that start at byte 16, right
+                        // after the eight status bytes at 8..15. For example bytes 0xDC 0x05 give
+                        // 5*256 + 220 = 1500.
+                        int speed1 = result[t + 1] * 256 + result[t];
+                        t += 2;
+                        int speed2 = result[t + 1] * 256 + result[t];
+                        t += 2;
+                        int speed3 = result[t + 1] * 256 + result[t];
+                        t += 2;
+                        int speed4 = result[t + 1] * 256 + result[t];
+                        t += 2;
+                        int speed5 = result[t + 1] * 256 + result[t];
+                        t += 2;
+                        int speed6 = result[t + 1] * 256 + result[t];
+                        t += 2;
+                        int speed7 = result[t + 1] * 256 + result[t];
+                        t += 2;
+                        int speed8 = result[t + 1] * 256 + result[t];
+
+                        // The packet is handled on the HID receive thread, so the bound properties
+                        // are set through the window dispatcher.
+                        _win.Dispatcher.BeginInvoke(new Action(() =>
+                        {
+                            SetFan(1, tFan1, speed1);
+                            SetFan(2, tFan2, speed2);
+                            SetFan(3, tFan3, speed3);
+                            SetFan(4, tFan4, speed4);
+                            SetFan(5, tFan5, speed5);
+                            SetFan(6, tFan6, speed6);
+                            SetFan(7, tFan7, speed7);
+                            SetFan(8, tFan8, speed8);
+                            log.Debug(string.Format( "recv: {0}",btnStatus));
+                            if (!IsSmart)
+                            {
+                                FanSpeedIndex = (btnStatus);
+                            }
+
+                        }));
+                    }
+                }
+                catch (Exception e)
+                {
+                    MessageBox.Show("Fan error: " + e.Message);
+                    // Rethrowing after the message box passes the exception back into the
+                    // protocol's receive path.
+                    throw;
+                }
+            });
+            _protocol.Register(cmdFan);
+
+            UnpackVersion cmdVesion = new UnpackVersion();
+            cmdVesion.Work = new DelegateCommand(o =>
+            {
+                byte[] result = o as byte[];
+                if (result != null)
+                {
+                    //< ASCII 字符数据共 24byte 有效字符及 0xFF填充 >
+                    int t = 4;
+                    byte[] b = new byte[24];
+                    for (int i = 0; i < 24; i++)
+                    {
+                        b[i] = result[t + i];
+                    }
+
+                    string str = System.Text.Encoding.UTF8.GetString(b, 0, b.Length);
+                    // NUL bytes are replaced with '-' so that padding stays visible in the shown
+                    // version text.
+                    str = str.Replace('\0', '-');
+
+                    Version = str;
+                }
+            });
+            _protocol.Register(cmdVesion);
+
+            // Background sender: coalesces bursts of queued packets so only the newest one reaches
+            // the device. After the queue first becomes non-empty it waits 100 ms, then drains
+            // every queued packet under the lock and sends just the last one. Three Speed changes
+            // queued within that window result in one write carrying the final speed. The loop
+            // polls without sleeping while the queue is empty, and it only exits once _isClosed is
+            // set.
+            Task.Factory.StartNew(() =>
+            {
+                IPack p = null;
+                while (!_isClosed)
+                {
+                    if (_sendPackets.Count > 0)
+                    {
+                        Thread.Sleep(100);
+                        lock (locker)
+                        {
+                            // Every packet dequeued before the last is dropped, so a packet that
+                            // must not be skipped (a fan level, a music stop) can be lost if
+                            // another packet is queued behind it within the window.
+                            while (_sendPackets.Count > 0)
+                            {
+                                p = _sendPackets.Dequeue();
+                            }
+                            if (p != null && _sendPackets.Count == 0)
+                            {
+                                SendIm(p);
+                                p = null;
+                            }
+                        }
+                    }
+                }
+            });
+            // Sensors must be opened before the first timer tick enumerates computer.Hardware.
+            computer.Open();
+            OpenDevice();
+
+
+            //Timer
+            timerCpu = new System.Timers.Timer();
+            timerCpu.Interval = 2000;
+            timerCpu.Elapsed += Timer_Elapsed;
+            timerCpu.Start();
+
+            Send(new VersionCmd());
+            System.Threading.Thread.Sleep(100);
+            // The backing field is set directly, so the tab-switch handler does not run before the
+            // language and images are loaded.
+            _tabIndex = 0;
+            for (int i = 1; i <= 8; i++)
+            {
+                // Speed -1 makes StrSpeed show "---", and status 0 hides every fan icon until the
+                // first fan report arrives.
+                SetFan(i, 0, -1);
+            }
+
+            // The backing fields are reset without going through the setters, so starting up sends
+            // no music-stop or smart-mode packets.
+            _isMusicModeChecked = false;
+            SmartMute = SmartNormal = SmartHigh = false;
+            _isSmart = false;
+            // The profile setters enqueue light packets. Because the sender keeps only the newest
+            // packet, just the last one is written.
+            LoadDefaultProfile();
+
+            LoadDefaultLanguage();
+            System.Threading.Thread.Sleep(100);
+            // _listModels[1] holds the Chinese effect names and _listModels[0] the English ones.
+            // Both lists follow EffectIndex order 0..14.
+            MyModels = this.Language == "zh-CN" ? _listModels[1] : _listModels[0];
+            Send(new SystemStatus((byte)CpuTemp, (byte)GpuTemp, (byte)HddTemp, (byte)FanSpeedIndex, ConvertSmart(IsSmart)));
+            System.Threading.Thread.Sleep(100);
+            log.Info("Init passed.");
+            return true;
+        }
+
+
+        /// <summary>
+        /// Runs every 2 s on a timer thread. All the work is marshalled to the UI thread, because
+        /// it touches bound properties and may block in Thread.Sleep.
+        /// </summary>
+        private void Timer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
+        {
+            _win.Dispatcher.BeginInvoke(new Action(() =>
+            {
+                // The profile is saved on every tick, so settings survive even if the window is
+                // not closed through CloseCommand.
+                SaveDefaultProfile();
+
+                foreach (IHardware hareware in computer.Hardware)
+                {
+                    hareware.Update();
+                    foreach (var sensor in hareware.Sensors)
+                    {
+                        if (sensor.SensorType == (SensorType.Temperature))
+                        {
+                            if (hareware.HardwareType == HardwareType.CPU)
+                            {
+                                var temp = sensor.Value;
+                                // Readings of zero, negative or missing are skipped, which keeps
+                                // the last good temperature. With several sensors of one kind, the
+                                // last one enumerated wins.
+                                if (temp > 0f)
+                                {
+                                    CpuTemp = ((int)Convert.ToInt32(temp));
+                                }
+                            }
+                            else if (hareware.HardwareType == HardwareType.GpuAti)
+                            {
+                                var temp = sensor.Value;
+                                if (temp > 0f)
+                                {
+                                    GpuTemp = ((int)Convert.ToInt32(temp));
+                                }
+                            }
+                            else if (hareware.HardwareType == HardwareType.GpuNvidia)
+                            {
+                                var temp = sensor.Value;
+                                if (temp > 0f)
+                                {
+                                    GpuTemp = ((int)Convert.ToInt32(temp));
+                                }
+                            }
+                            else if (hareware.HardwareType == HardwareType.HDD)
+                            {
+                                var temp = sensor.Value;
+                                if (temp > 0f)
+                                {
+                                    HddTemp = ((int)Convert.ToInt32(temp));
+                                }
+                            }
+                        }
+                    }
+                }
+
+                if (IsSmart)
+                {
+                    byte r = 0;
+                    byte g = 0;
+                    byte b = 0;
+                    // Smart bands: below 60 °C the fan level is 2 with green, 60..89 °C is 3 with
+                    // orange (255,25,0), and 90 °C or more is 4 with red. A CpuTemp of 0 (no
+                    // reading yet) matches no band, so the fan level is left alone and the colour
+                    // stays black.
+                    if (CpuTemp < LOWLIMIT && CpuTemp>0)
+                    {
+                        FanSpeedIndex = 2;
+                        SetQSmartFanStatus(2);
+                        r = System.Windows.Media.Colors.Green.R;
+                        g = System.Windows.Media.Colors.Green.G;
+                        b = System.Windows.Media.Colors.Green.B;
+                    }
+                    else if (CpuTemp >= LOWLIMIT && CpuTemp < HIGHLIMIT)
+                    {
+                        FanSpeedIndex = 3;
+                        SetQSmartFanStatus(3);
+                        r = 255;
+                        g = 25;
+                        b = 0;
+                    }
+                    else if (CpuTemp >= HIGHLIMIT)
+                    {
+                        FanSpeedIndex = 4;
+                        SetQSmartFanStatus(4);
+                        r = System.Windows.Media.Colors.Red.R;
+                        g = System.Windows.Media.Colors.Red.G;
+                        b = System.Windows.Media.Colors.Red.B;
+                    }
+
+                    log.Info("Send QSmart Mode Light");
+                    // Mode 0x11 is the smart-mode light packet. It is sent on every tick while
+                    // smart mode is on.
+                    LightMode sendPacket = new LightMode(0x11, 0, r, g, b, (byte)Speed);
+                    Send(sendPacket);
+                    Thread.Sleep(100);
+                }
+
+                // The status packet carries the temperatures cast to byte, so a value above 255
+                // wraps around. The fan level and the smart flag are sent on every tick.
+                SystemStatus sp = new SystemStatus((byte)CpuTemp, (byte)GpuTemp, (byte)HddTemp, (byte)FanSpeedIndex, ConvertSmart(IsSmart));
+                Send(sp);
+
+                switch (MyTabSelectedIndex)
+                {
+                    case INDEX_SYS:
+                        {
+                            break;
+                        }
+                    case INDEX_LIGHT:
+                        {
+                            break;
+                        }
+                    case INDEX_FAN:
+                        {
+                            // The fan tab alone polls fan status on each tick. The reply updates
+                            // the fan icons and speeds.
+                            Thread.Sleep(100);
+                            Send(new FanStatus());
+                            break;
+                        }
+                    case INDEX_QSMART:
+                        {
+                            break;
+                        }
+                }
+            }));
+        }
+
+        int TestCount = 0;
+        /// <summary>
+        /// Hands the write to the ordered thread pool so USB I/O stays off the caller's thread. Any
+        /// exception is shown in a message box and then rethrown on the pool thread.
+        /// </summary>
+        private void SendIm(IPack p)
+        {
+            _threadPool.QueueUserWorkItem(obj =>
+            {
+                // Counts attempted writes, successful or not. The count appears only in the error
+                // message.
+                TestCount++;
+
+                IPack myPack = obj as IPack;
+
+                HID.report report = _protocol.CreateReport(myPack);
+
+                try
+                {
+                    // Info and the log are updated only when the HID layer reports success. A
+                    // failed write is silent here.
+                    if (_hid.Write(report) == HID.error_e.SUCCESS)
+                    {
+                        count++;
+
+                        string message = DataHelper.Instance.ByteArrayToString(myPack.ToData());
+                        Info = "发送: " + message + " _ " + DateTime.Now.ToLongTimeString();
+
+                        log.Info("s: " + message);
+                    }
+                }
+                catch (Exception e)
+                {
+                    MessageBox.Show(string.Format("error Count : {0} , {1}", TestCount, e.Message));
+                    throw;
+                }
+            }, p);
+        }
+
+        private IntPtr _myHidPtr;
+        private int count = 0;
+        private Protocol _protocol;
+
+
+
+
+
+        private void Send(IPack p)
+        {
+            lock (locker)
+            {
+                _sendPackets.Enqueue(p);
+            }
+        }
+
+        private static bool _isClosed=false;
+
+        Queue< IPack> _sendPackets = new Queue<IPack>();
+
+
+        private OrderedThreadPool _threadPool = new OrderedThreadPool();
+
+
+        
+        HID.Hid _hid = new HID.Hid();
+        
+        private ushort U16_VID
+        { get { return ushort.Parse(VID, System.Globalization.NumberStyles.HexNumber); } }
+        private ushort U16_PID
+        { get { return ushort.Parse(PID, System.Globalization.NumberStyles.HexNumber); } }
+        bool rePutIn_ = false;
+
+        #region Defines
+        string du;
+        public string UsbStateImagePath
+        {
+            get { return du; }
+            set
+            {
+                if (string.Equals(du, value, StringComparison.Ordinal))
+                    return;
+                du = value;
+                RaisePropertyChanged(() => UsbStateImagePath);
+            }
+        }
+
+
+
+        OpenHardwareMonitor.Hardware.Computer computer = new OpenHardwareMonitor.Hardware.Computer()
+        {
+            CPUEnabled = true,
+            GPUEnabled = true,
+            HDDEnabled = true
+        };
+        const string PRODUCT_STRING = "ZenroVik 1840";
+
+        const int INTERFACE_NUMBER = 0;
+        private readonly string VID = "0483", PID = "5750";
+        #endregion Defines
+
+
+        private bool CheckDeviceOnline()
+        {
+            List<string> result = new List<string>();
+            HID.Hid.GetDeviceSerialList(U16_VID, U16_PID, PRODUCT_STRING, 0, ref result);
+            return result.Count > 0;
+        }
+
+        USB myUSB = new USB();
+
+        void USBEventHandler(Object sender, EventArrivedEventArgs e)
+        {
+            USBControllerDevice[] USBControllerDevices;
+            USBControllerDevices = USB.WhoUSBControllerDevice(e);
+            // Reacts only to events whose dependent device string contains "VID_0483&PID_5750".
+            for (int i = 0; i <= USBControllerDevices.Length - 1; i++)
+            {
+                if (USBControllerDevices[i].Dependent.Contains(CheckFormatString))
+                {
+                    if (e.NewEvent.ClassPath.ClassName == "__InstanceCreationEvent")
+                    {
+                        UsbStateImagePath = "Assets/Images/UsbConnected.png";
+                        OpenDevice();
+
+                        // The version is requested only on the first insertion after a removal, so
+                        // duplicate creation events for the same plug-in do not repeat the
+                        // request.
+                        if (!rePutIn_)
+                        {
+                            rePutIn_ = true;
+                            Send(new VersionCmd());
+                        }
+                    }
+                    else if (e.NewEvent.ClassPath.ClassName == "__InstanceDeletionEvent")
+                    {
+                        UsbStateImagePath = "Assets/Images/UsbDisconnect.png";
+                        rePutIn_ = false;
+                    }
+                }
+            }
+        }
+
+        bool OpenDevice()
+        {
+            ushort vid, pid;
+            vid = Convert.ToUInt16(VID, 16);
+            pid = Convert.ToUInt16(PID, 16);
+            // A handle of -1 means the open failed.
+            if ((_myHidPtr = _hid.OpenDevice(vid, pid, PRODUCT_STRING, 0)) != (IntPtr)(-1))
+            {
+                return true;
+            }
+            return false;
+        }
+
+        bool CloseDevice()
+        {
+            if (_myHidPtr != null)
+                _hid.CloseDevice(_myHidPtr);
+            return false;
+        }
+
+        private byte[] RecDataBuffer = new byte[64];
+
+        /// <summary>
+        /// The protocol parses and dispatches the report first. Raw bytes are then shown and
+        /// logged.
+        /// </summary>
+        protected void Myhid_DataReceived(object sender, HID.report e)
+        {
+            _protocol.DataReceived?.Execute(e);
+            RecDataBuffer = e.reportBuff;
+
+            string str = DataHelper.Instance.ByteArrayToString(RecDataBuffer);
+            DebugInfo = "收到： " + DateTime.Now.ToLongTimeString() + " _ " + str;
+            log.Info("r: " + str);
+        }
+
+        protected void Myhid_DeviceRemoved(object sender, EventArgs e)
+        {
+            Info = "设备移除成功";
+        }
+
+        private void CloseUsb()
+        {
+            Info = "关闭设备成功";
+        }
+        #endregion
+
+
+        #region Fan
+
+        /// <summary>
+        /// num is the fan 1..8 and t is its status 0..4, where 0 hides the fan. Fan&lt;N&gt;
+        /// becomes num*10 + t, for example fan 3 with status 2 gives 32. Values of t above 4 or num
+        /// above 8 are ignored.
+        /// </summary>
+        private void SetFan(int num, int t, int speed)
+        {
+            if (t > 4 || num > 8)
+            {
+                return;
+            }
+
+            SolidColorBrush brushBlack = new SolidColorBrush(System.Windows.Media.Colors.Black);
+            SolidColorBrush brushBlue = new SolidColorBrush(Color.FromRgb(28,191,244));
+            SolidColorBrush brushWhite = new SolidColorBrush(System.Windows.Media.Colors.White);
+
+            switch (num)
+            {
+
+                case 1:
+                    {
+                        FanSpeed1 = StrSpeed(speed);
+                        Fan1 = (num * 10 + t);
+                        VisFan1 = t == 0 ? Visibility.Hidden : Visibility.Visible;
+
+                        if (VisFan1 == Visibility.Hidden)
+                        {
+                            Fan1Fg1 = brushBlack;
+                            Fan1Fg2 = brushBlack;
+                        }
+                        else
+                        {
+                            Fan1Fg1 = brushBlue;
+                            Fan1Fg2 = brushWhite;
+                        }
+                    }
+                    break;
+                case 2:
+                    {
+                        FanSpeed2 = StrSpeed(speed);
+                        Fan2 = (num * 10 + t);
+                        VisFan2 = t == 0 ? Visibility.Hidden : Visibility.Visible;
+
+                        if (VisFan2 == Visibility.Hidden)
+                        {
+                            Fan2Fg1 = brushBlack;
+                            Fan2Fg2 = brushBlack;
+                        }
+                        else
+                        {
+                            Fan2Fg1 = brushBlue;
+                            Fan2Fg2 = brushWhite;
+                        }
+                    }
+                    break;
+                case 3:
+                    {
+                        FanSpeed3 = StrSpeed(speed);
+                        Fan3 = (num * 10 + t);
+                        VisFan3 = t == 0 ? Visibility.Hidden : Visibility.Visible;
+                        if (VisFan3 == Visibility.Hidden)
+                        {
+                            Fan3Fg1 = brushBlack;
+                            Fan3Fg2 = brushBlack;
+                        }
+                        else
+                        {
+                            Fan3Fg1 = brushBlue;
+                            Fan3Fg2 = brushWhite;
+                        }
+                    }
+                    break;
+                case 4:
+                    {
+                        FanSpeed4 = StrSpeed(speed);
+                        Fan4 = (num * 10 + t);
+                        VisFan4 = t == 0 ? Visibility.Hidden : Visibility.Visible;
+                        if (VisFan4 == Visibility.Hidden)
+                        {
+                            Fan4Fg1 = brushBlack;
+                            Fan4Fg2 = brushBlack;
+                        }
+                        else
+                        {
+                            Fan4Fg1 = brushBlue;
+                            Fan4Fg2 = brushWhite;
+                        }
+                    }
+                    break;
+                case 5:
+                    {
+                        FanSpeed5 = StrSpeed(speed);
+
+                        Fan5 = (num * 10 + t);
+                        VisFan5 = t == 0 ? Visibility.Hidden : Visibility.Visible;
+                        if (VisFan5 == Visibility.Hidden)
+                        {
+                            Fan5Fg1 = brushBlack;
+                            Fan5Fg2 = brushBlack;
+                        }
+                        else
+                        {
+                            Fan5Fg1 = brushBlue;
+                            Fan5Fg2 = brushWhite;
+                        }
+                    }
+                    break;
+                case 6:
+                    {
+                        FanSpeed6 = StrSpeed(speed);
+
+                        Fan6 = (num * 10 + t);
+                        VisFan6 = t == 0 ? Visibility.Hidden : Visibility.Visible;
+                        if (VisFan6 == Visibility.Hidden)
+                        {
+                            Fan6Fg1 = brushBlack;
+                            Fan6Fg2 = brushBlack;
+                        }
+                        else
+                        {
+                            Fan6Fg1 = brushBlue;
+                            Fan6Fg2 = brushWhite;
+                        }
+                    }
+                    break;
+                case 7:
+                    {
+                        FanSpeed7 = StrSpeed(speed);
+                        Fan7 = (num * 10 + t);
+                        VisFan7 = t == 0 ? Visibility.Hidden : Visibility.Visible;
+                        if (VisFan7 == Visibility.Hidden)
+                        {
+                            Fan7Fg1 = brushBlack;
+                            Fan7Fg2 = brushBlack;
+                        }
+                        else
+                        {
+                            Fan7Fg1 = brushBlue;
+                            Fan7Fg2 = brushWhite;
+                        }
+                    }
+                    break;
+                case 8:
+                    {
+                        FanSpeed8 = StrSpeed(speed);
+                        Fan8 = (num * 10 + t);
+                        VisFan8 = t == 0 ? Visibility.Hidden : Visibility.Visible;
+                        if (VisFan8 == Visibility.Hidden)
+                        {
+                            Fan8Fg1 = brushBlack;
+                            Fan8Fg2 = brushBlack;
+                        }
+                        else
+                        {
+                            Fan8Fg1 = brushBlue;
+                            Fan8Fg2 = brushWhite;
+                        }
+                    }
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// A speed of zero or below, including the -1 used at startup, is shown as "---".
+        /// </summary>
+        private string StrSpeed(int speed)
+        {
+            if (speed > 0)
+            {
+                return speed.ToString();
+            }
+            else
+            {
+                return "---";
+            }
+        }
+
+        #endregion Fan
+    }
+
+}
