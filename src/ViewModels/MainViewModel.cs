@@ -1626,7 +1626,7 @@ namespace BRIRIRO.ViewModels
             Send(new MusicModeCmd((byte)2, new byte[] { 0x00, val }));
         }
 
-        private void CaptureInstance_RecordingStopped(object sender, StoppedEventArgs e)
+        private void CaptureInstance_RecordingStopped(object sender, NAudio.Wave.StoppedEventArgs e)
         {
             CaptureInstance.Dispose();
         }
@@ -1936,6 +1936,7 @@ namespace BRIRIRO.ViewModels
             myUSB.AddUSBEventWatcher(USBEventHandler, USBEventHandler, new TimeSpan(0, 0, 0, 1, 500));
 
             _hid.DataReceived += Myhid_DataReceived;
+            _hid.DeviceRemoved += Myhid_DeviceRemoved;
             _protocol = new Protocol();
 
             CmdSpeedUp cmdSpeedUp = new CmdSpeedUp();

@@ -1,0 +1,7 @@
+namespace BRIRIRO.Models
+{
+    public class MyModel
+    {
+        public string Text { get; set; }
+    }
+}
