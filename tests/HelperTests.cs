@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Linq;
 using System.Threading;
 using WELRALIX_Tools;
@@ -21,6 +22,8 @@ namespace BRIRIRO.Tests
             DataHelper.SaveAppSettings(key, Language);
 
             Assert.Equal("zh-CN", DataHelper.LoadAppSettings(key, "en-US"));
+            Assert.Equal("zh-CN", ConfigurationManager.OpenExeConfiguration(typeof(DataHelper).Assembly.Location)
+                .AppSettings.Settings[key].Value);
             Assert.Equal("3", DataHelper.LoadAppSettings("missing" + Guid.NewGuid(), "3"));
         }
 

@@ -35,29 +35,30 @@ namespace WELRALIX_Tools
         }
 
         /// <summary>
-        /// The appSettings of the application's own .exe.config, opened anew so a value saved
-        /// before is read back.
+        /// The application's own .exe.config, opened once; its appSettings hold the profile.
         /// </summary>
-        private static Configuration OpenConfig()
-        {
-            return ConfigurationManager.OpenExeConfiguration(typeof(DataHelper).Assembly.Location);
-        }
+        private static readonly Configuration Config = ConfigurationManager.OpenExeConfiguration(typeof(DataHelper).Assembly.Location);
 
         public static string LoadAppSettings(string key, string defaultValue)
         {
-            KeyValueConfigurationElement setting = OpenConfig().AppSettings.Settings[key];
+            KeyValueConfigurationElement setting = Config.AppSettings.Settings[key];
             return setting == null ? defaultValue : setting.Value;
         }
 
+        /// <summary>
+        /// Writes the file only when the value differs from the one stored, since the profile is
+        /// saved on every timer tick.
+        /// </summary>
         public static void SaveAppSettings(string key, string value)
         {
-            Configuration config = OpenConfig();
-            KeyValueConfigurationCollection settings = config.AppSettings.Settings;
+            KeyValueConfigurationCollection settings = Config.AppSettings.Settings;
             if (settings[key] == null)
                 settings.Add(key, value);
-            else
+            else if (settings[key].Value != value)
                 settings[key].Value = value;
-            config.Save(ConfigurationSaveMode.Modified);
+            else
+                return;
+            Config.Save(ConfigurationSaveMode.Modified);
         }
     }
 }
