@@ -16,14 +16,15 @@ namespace BRIRIRO.Utils
         public static float HDDTemp = 0;
         public static void Open()
         {
-            // Open only builds the Computer with CPU, GPU and disk sensors enabled; it does not
-            // call computer.Open, so the hardware list depends on that being done elsewhere.
+            // Open builds the Computer with CPU, GPU and disk sensors enabled and opens it, so
+            // Update finds the hardware list filled.
             computer = new Computer
             {
                 CPUEnabled = true,
                 GPUEnabled = true,
 				HDDEnabled = true,
             };
+            computer.Open();
         }
         public static void Close()
         {
@@ -54,8 +55,10 @@ namespace BRIRIRO.Utils
                 
                 // A new searcher queries WMI on every read of this property, so each access
                 // returns a fresh list, which is empty when no thermal zones are reported.
-                ManagementObjectSearcher search = new ManagementObjectSearcher(@"root\WMI", "SELECT * FROM MSAcpi_ThermalZoneTemperature");
-                foreach (ManagementObject obj in search.Get())
+                using (ManagementObjectSearcher search = new ManagementObjectSearcher(@"root\WMI", "SELECT * FROM MSAcpi_ThermalZoneTemperature"))
+                using (ManagementObjectCollection results = search.Get())
+                foreach (ManagementObject obj in results)
+                using (obj)
                 {
                     double temperature = Convert.ToDouble(obj["CurrentTemperature"].ToString());
                     // WMI reports thermal zones in tenths of a kelvin, so subtracting 2732 and

@@ -614,27 +614,27 @@ namespace BRIRIRO.ViewModels
                     return;
 
                 // Only 1..4 are applied. Any other value leaves the index unchanged. Each level
-                // sets its own radio flag; the others are not cleared here and rely on the
-                // radio-button group in the view.
+                // sets its own radio flag outside smart mode, where the manual buttons stay clear;
+                // the others are not cleared here and rely on the radio-button group in the view.
                 switch (value)
                 {
                     case 1:
                         {
-                            rbLowChecked = true;
+                            rbLowChecked = !IsSmart;
                             _fanSpeedIndex = value;
                             RaisePropertyChanged(() => FanSpeedIndex);
                             break;
                         }
                     case 2:
                         {
-                            rbMuteChecked = true;
+                            rbMuteChecked = !IsSmart;
                             _fanSpeedIndex = value;
                             RaisePropertyChanged(() => FanSpeedIndex);
                             break;
                         }
                     case 3:
                         {
-                            rbNormalChecked = true;
+                            rbNormalChecked = !IsSmart;
                             _fanSpeedIndex = value;
                             RaisePropertyChanged(() => FanSpeedIndex);
                             break;
@@ -642,7 +642,7 @@ namespace BRIRIRO.ViewModels
 
                     case 4:
                         {
-                            rbHighChecked = true;
+                            rbHighChecked = !IsSmart;
                             _fanSpeedIndex = value;
                             RaisePropertyChanged(() => FanSpeedIndex);
                             break;
@@ -847,8 +847,8 @@ namespace BRIRIRO.ViewModels
                 RaisePropertyChanged(() => IsSmart);
 
                 // Leaving smart mode: clear the smart indicators, resume music mode if smart mode
-                // had paused it, restore the user's effect, then put back the manual fan level
-                // saved in OldFanSpeedIndex.
+                // had paused it or else restore the user's effect, then put back the manual fan
+                // level saved in OldFanSpeedIndex.
                 if (!_isSmart)
                 {
                     SetQSmartFanStatus((byte)(0));
@@ -858,12 +858,14 @@ namespace BRIRIRO.ViewModels
                         tempDisableMusic = false;
                         IsMusicModeChecked = true;
                     }
-                    ChangeEffect(EffectIndex);
-                    // Spaces the effect packet apart from the status packet that follows. The
-                    // background sender keeps only the newest packet queued within its 100 ms
-                    // window, so the restored effect may still be dropped.
+                    else
+                        ChangeEffect(EffectIndex);
+                    // Spaces the effect packet apart from the status packet that follows.
                     Thread.Sleep(100);
 
+                    // All manual fan buttons were cleared in smart mode, so the setter must run
+                    // even when the smart level equals the saved one.
+                    _fanSpeedIndex = 0;
                     FanSpeedIndex = this.OldFanSpeedIndex;
                     log.Debug(string.Format("set Fan type : {0}", this.FanSpeedIndex));
 
@@ -1360,15 +1362,15 @@ namespace BRIRIRO.ViewModels
 
         private void OnCloseCommandClicked()
         {
-            // Stops the background sender loop. The flag is static, so it is shared by all
-            // instances.
-            _isClosed = true;
             OnMusicModeStopClicked();
             SaveDefaultProfile();
             log.Info("Close application.");
             // Gives the sender and the thread pool a moment to write the music-off packet before
             // the window closes.
             Thread.Sleep(100);
+            // Stops the background sender loop. The flag is static, so it is shared by all
+            // instances.
+            _isClosed = true;
             ApplicationHelper.Instance.MainWin.Close();
         }
 
@@ -1628,7 +1630,8 @@ namespace BRIRIRO.ViewModels
 
         private void CaptureInstance_RecordingStopped(object sender, NAudio.Wave.StoppedEventArgs e)
         {
-            CaptureInstance.Dispose();
+            // The stopped capture is the sender; the field may already hold a newer one.
+            ((IDisposable)sender).Dispose();
         }
 
         private void CaptureInstance_DataAvailable(object sender, WaveInEventArgs e)
@@ -2036,7 +2039,8 @@ namespace BRIRIRO.ViewModels
                     byte[] b = new byte[24];
                     for (int i = 0; i < 24; i++)
                     {
-                        b[i] = result[t + i];
+                        // 0xFF padding is turned into NUL, which is shown as '-' below.
+                        b[i] = result[t + i] == 0xFF ? (byte)0 : result[t + i];
                     }
 
                     string str = System.Text.Encoding.UTF8.GetString(b, 0, b.Length);
@@ -2049,12 +2053,12 @@ namespace BRIRIRO.ViewModels
             });
             _protocol.Register(cmdVesion);
 
-            // Background sender: coalesces bursts of queued packets so only the newest one reaches
-            // the device. After the queue first becomes non-empty it waits 100 ms, then drains
-            // every queued packet under the lock and sends just the last one. Three Speed changes
-            // queued within that window result in one write carrying the final speed. The loop
-            // polls without sleeping while the queue is empty, and it only exits once _isClosed is
-            // set.
+            // Background sender: coalesces bursts of queued packets so only the newest of a run of
+            // one kind reaches the device. After the queue first becomes non-empty it waits 100 ms,
+            // then drains every queued packet under the lock, in order, and skips a packet only
+            // when the next one is of the same kind. Three Speed changes queued within that window
+            // result in one write carrying the final speed. The loop polls without sleeping while
+            // the queue is empty, and it only exits once _isClosed is set.
             Task.Factory.StartNew(() =>
             {
                 IPack p = null;
@@ -2065,12 +2069,13 @@ namespace BRIRIRO.ViewModels
                         Thread.Sleep(100);
                         lock (locker)
                         {
-                            // Every packet dequeued before the last is dropped, so a packet that
-                            // must not be skipped (a fan level, a music stop) can be lost if
-                            // another packet is queued behind it within the window.
                             while (_sendPackets.Count > 0)
                             {
                                 p = _sendPackets.Dequeue();
+                                if (_sendPackets.Count > 0 && _sendPackets.Peek().GetType() != p.GetType())
+                                {
+                                    SendIm(p);
+                                }
                             }
                             if (p != null && _sendPackets.Count == 0)
                             {
@@ -2110,7 +2115,7 @@ namespace BRIRIRO.ViewModels
             SmartMute = SmartNormal = SmartHigh = false;
             _isSmart = false;
             // The profile setters enqueue light packets. Because the sender keeps only the newest
-            // packet, just the last one is written.
+            // of packets of one kind queued in a row, just the last one is written.
             LoadDefaultProfile();
 
             LoadDefaultLanguage();
