@@ -68,29 +68,29 @@ namespace BRIRIRO.ViewModels
             }
         }
 
-        private bool au;
+        private bool _isSmartWarningShowed;
         public bool IsSmartWarningShowed
         {
-            get { return au; }
+            get { return _isSmartWarningShowed; }
             set
             {
-                if (au == value)
+                if (_isSmartWarningShowed == value)
                     return;
-                au = value;
+                _isSmartWarningShowed = value;
                 RaisePropertyChanged(() => IsSmartWarningShowed);
             }
         }
 
 
-        private string av;
+        private string _version;
         public string Version
         {
-            get { return av; }
+            get { return _version; }
             set
             {
-                if (string.Equals(av, value, StringComparison.Ordinal))
+                if (string.Equals(_version, value, StringComparison.Ordinal))
                     return;
-                av = value;
+                _version = value;
                 RaisePropertyChanged(() => Version);
             }
         }
@@ -134,469 +134,469 @@ namespace BRIRIRO.ViewModels
 
         #region Ui Bind
 
-        private SolidColorBrush aw;
+        private SolidColorBrush _fan1Fg1;
         public SolidColorBrush Fan1Fg1
         {
-            get { return aw; }
+            get { return _fan1Fg1; }
             set
             {
-                if (Equals(aw, value))
+                if (Equals(_fan1Fg1, value))
                     return;
-                aw = value;
+                _fan1Fg1 = value;
                 RaisePropertyChanged(() => Fan1Fg1);
             }
         }
 
-        private SolidColorBrush ax;
+        private SolidColorBrush _fan1Fg2;
         public SolidColorBrush Fan1Fg2
         {
-            get { return ax; }
+            get { return _fan1Fg2; }
             set
             {
-                if (Equals(ax, value))
+                if (Equals(_fan1Fg2, value))
                     return;
-                ax = value;
+                _fan1Fg2 = value;
                 RaisePropertyChanged(() => Fan1Fg2);
             }
         }
 
-        private SolidColorBrush ay;
+        private SolidColorBrush _fan2Fg1;
         public SolidColorBrush Fan2Fg1
         {
-            get { return ay; }
+            get { return _fan2Fg1; }
             set
             {
-                if (Equals(ay, value))
+                if (Equals(_fan2Fg1, value))
                     return;
-                ay = value;
+                _fan2Fg1 = value;
                 RaisePropertyChanged(() => Fan2Fg1);
             }
         }
 
-        private SolidColorBrush az;
+        private SolidColorBrush _fan2Fg2;
         public SolidColorBrush Fan2Fg2
         {
-            get { return az; }
+            get { return _fan2Fg2; }
             set
             {
-                if (Equals(az, value))
+                if (Equals(_fan2Fg2, value))
                     return;
-                az = value;
+                _fan2Fg2 = value;
                 RaisePropertyChanged(() => Fan2Fg2);
             }
         }
 
-        private SolidColorBrush bb;
+        private SolidColorBrush _fan3Fg1;
         public SolidColorBrush Fan3Fg1
         {
-            get { return bb; }
+            get { return _fan3Fg1; }
             set
             {
-                if (Equals(bb, value))
+                if (Equals(_fan3Fg1, value))
                     return;
-                bb = value;
+                _fan3Fg1 = value;
                 RaisePropertyChanged(() => Fan3Fg1);
             }
         }
 
-        private SolidColorBrush bc;
+        private SolidColorBrush _fan3Fg2;
         public SolidColorBrush Fan3Fg2
         {
-            get { return bc; }
+            get { return _fan3Fg2; }
             set
             {
-                if (Equals(bc, value))
+                if (Equals(_fan3Fg2, value))
                     return;
-                bc = value;
+                _fan3Fg2 = value;
                 RaisePropertyChanged(() => Fan3Fg2);
             }
         }
 
-        private SolidColorBrush bd;
+        private SolidColorBrush _fan4Fg1;
         public SolidColorBrush Fan4Fg1
         {
-            get { return bd; }
+            get { return _fan4Fg1; }
             set
             {
-                if (Equals(bd, value))
+                if (Equals(_fan4Fg1, value))
                     return;
-                bd = value;
+                _fan4Fg1 = value;
                 RaisePropertyChanged(() => Fan4Fg1);
             }
         }
 
-        private SolidColorBrush be;
+        private SolidColorBrush _fan4Fg2;
         public SolidColorBrush Fan4Fg2
         {
-            get { return be; }
+            get { return _fan4Fg2; }
             set
             {
-                if (Equals(be, value))
+                if (Equals(_fan4Fg2, value))
                     return;
-                be = value;
+                _fan4Fg2 = value;
                 RaisePropertyChanged(() => Fan4Fg2);
             }
         }
 
-        private SolidColorBrush bf;
+        private SolidColorBrush _fan5Fg1;
         public SolidColorBrush Fan5Fg1
         {
-            get { return bf; }
+            get { return _fan5Fg1; }
             set
             {
-                if (Equals(bf, value))
+                if (Equals(_fan5Fg1, value))
                     return;
-                bf = value;
+                _fan5Fg1 = value;
                 RaisePropertyChanged(() => Fan5Fg1);
             }
         }
 
-        private SolidColorBrush bg;
+        private SolidColorBrush _fan5Fg2;
         public SolidColorBrush Fan5Fg2
         {
-            get { return bg; }
+            get { return _fan5Fg2; }
             set
             {
-                if (Equals(bg, value))
+                if (Equals(_fan5Fg2, value))
                     return;
-                bg = value;
+                _fan5Fg2 = value;
                 RaisePropertyChanged(() => Fan5Fg2);
             }
         }
 
-        private SolidColorBrush bh;
+        private SolidColorBrush _fan6Fg1;
         public SolidColorBrush Fan6Fg1
         {
-            get { return bh; }
+            get { return _fan6Fg1; }
             set
             {
-                if (Equals(bh, value))
+                if (Equals(_fan6Fg1, value))
                     return;
-                bh = value;
+                _fan6Fg1 = value;
                 RaisePropertyChanged(() => Fan6Fg1);
             }
         }
 
-        private SolidColorBrush bi;
+        private SolidColorBrush _fan6Fg2;
         public SolidColorBrush Fan6Fg2
         {
-            get { return bi; }
+            get { return _fan6Fg2; }
             set
             {
-                if (Equals(bi, value))
+                if (Equals(_fan6Fg2, value))
                     return;
-                bi = value;
+                _fan6Fg2 = value;
                 RaisePropertyChanged(() => Fan6Fg2);
             }
         }
 
-        private SolidColorBrush bj;
+        private SolidColorBrush _fan7Fg1;
         public SolidColorBrush Fan7Fg1
         {
-            get { return bj; }
+            get { return _fan7Fg1; }
             set
             {
-                if (Equals(bj, value))
+                if (Equals(_fan7Fg1, value))
                     return;
-                bj = value;
+                _fan7Fg1 = value;
                 RaisePropertyChanged(() => Fan7Fg1);
             }
         }
 
-        private SolidColorBrush bk;
+        private SolidColorBrush _fan7Fg2;
         public SolidColorBrush Fan7Fg2
         {
-            get { return bk; }
+            get { return _fan7Fg2; }
             set
             {
-                if (Equals(bk, value))
+                if (Equals(_fan7Fg2, value))
                     return;
-                bk = value;
+                _fan7Fg2 = value;
                 RaisePropertyChanged(() => Fan7Fg2);
             }
         }
 
-        private SolidColorBrush bl;
+        private SolidColorBrush _fan8Fg1;
         public SolidColorBrush Fan8Fg1
         {
-            get { return bl; }
+            get { return _fan8Fg1; }
             set
             {
-                if (Equals(bl, value))
+                if (Equals(_fan8Fg1, value))
                     return;
-                bl = value;
+                _fan8Fg1 = value;
                 RaisePropertyChanged(() => Fan8Fg1);
             }
         }
 
-        private SolidColorBrush bm;
+        private SolidColorBrush _fan8Fg2;
         public SolidColorBrush Fan8Fg2
         {
-            get { return bm; }
+            get { return _fan8Fg2; }
             set
             {
-                if (Equals(bm, value))
+                if (Equals(_fan8Fg2, value))
                     return;
-                bm = value;
+                _fan8Fg2 = value;
                 RaisePropertyChanged(() => Fan8Fg2);
             }
         }
 
 
 
-        private Visibility bn;
+        private Visibility _visFan1;
         public Visibility VisFan1
         {
-            get { return bn; }
+            get { return _visFan1; }
             set
             {
-                if (bn == value)
+                if (_visFan1 == value)
                     return;
-                bn = value;
+                _visFan1 = value;
                 RaisePropertyChanged(() => VisFan1);
             }
         }
 
-        private Visibility bo;
+        private Visibility _visFan2;
         public Visibility VisFan2
         {
-            get { return bo; }
+            get { return _visFan2; }
             set
             {
-                if (bo == value)
+                if (_visFan2 == value)
                     return;
-                bo = value;
+                _visFan2 = value;
                 RaisePropertyChanged(() => VisFan2);
             }
         }
 
-        private Visibility bp;
+        private Visibility _visFan3;
         public Visibility VisFan3
         {
-            get { return bp; }
+            get { return _visFan3; }
             set
             {
-                if (bp == value)
+                if (_visFan3 == value)
                     return;
-                bp = value;
+                _visFan3 = value;
                 RaisePropertyChanged(() => VisFan3);
             }
         }
 
-        private Visibility bq;
+        private Visibility _visFan4;
         public Visibility VisFan4
         {
-            get { return bq; }
+            get { return _visFan4; }
             set
             {
-                if (bq == value)
+                if (_visFan4 == value)
                     return;
-                bq = value;
+                _visFan4 = value;
                 RaisePropertyChanged(() => VisFan4);
             }
         }
 
-        private Visibility br;
+        private Visibility _visFan5;
         public Visibility VisFan5
         {
-            get { return br; }
+            get { return _visFan5; }
             set
             {
-                if (br == value)
+                if (_visFan5 == value)
                     return;
-                br = value;
+                _visFan5 = value;
                 RaisePropertyChanged(() => VisFan5);
             }
         }
 
-        private Visibility bs;
+        private Visibility _visFan6;
         public Visibility VisFan6
         {
-            get { return bs; }
+            get { return _visFan6; }
             set
             {
-                if (bs == value)
+                if (_visFan6 == value)
                     return;
-                bs = value;
+                _visFan6 = value;
                 RaisePropertyChanged(() => VisFan6);
             }
         }
 
-        private Visibility bt;
+        private Visibility _visFan7;
         public Visibility VisFan7
         {
-            get { return bt; }
+            get { return _visFan7; }
             set
             {
-                if (bt == value)
+                if (_visFan7 == value)
                     return;
-                bt = value;
+                _visFan7 = value;
                 RaisePropertyChanged(() => VisFan7);
             }
         }
 
-        private Visibility bu;
+        private Visibility _visFan8;
         public Visibility VisFan8
         {
-            get { return bu; }
+            get { return _visFan8; }
             set
             {
-                if (bu == value)
+                if (_visFan8 == value)
                     return;
-                bu = value;
+                _visFan8 = value;
                 RaisePropertyChanged(() => VisFan8);
             }
         }
 
-        private int bv;
+        private int _fan1;
         public int Fan1
         {
-            get { return bv; }
+            get { return _fan1; }
             set
             {
-                if (bv == value)
+                if (_fan1 == value)
                     return;
-                bv = value;
+                _fan1 = value;
                 RaisePropertyChanged(() => Fan1);
             }
         }
 
-        private int bw;
+        private int _fan2;
         public int Fan2
         {
-            get { return bw; }
+            get { return _fan2; }
             set
             {
-                if (bw == value)
+                if (_fan2 == value)
                     return;
-                bw = value;
+                _fan2 = value;
                 RaisePropertyChanged(() => Fan2);
             }
         }
 
-        private int bx;
+        private int _fan3;
         public int Fan3
         {
-            get { return bx; }
+            get { return _fan3; }
             set
             {
-                if (bx == value)
+                if (_fan3 == value)
                     return;
-                bx = value;
+                _fan3 = value;
                 RaisePropertyChanged(() => Fan3);
             }
         }
 
-        private int bz;
+        private int _fan4;
         public int Fan4
         {
-            get { return bz; }
+            get { return _fan4; }
             set
             {
-                if (bz == value)
+                if (_fan4 == value)
                     return;
-                bz = value;
+                _fan4 = value;
                 RaisePropertyChanged(() => Fan4);
             }
         }
 
-        private int ca;
+        private int _fan5;
         public int Fan5
         {
-            get { return ca; }
+            get { return _fan5; }
             set
             {
-                if (ca == value)
+                if (_fan5 == value)
                     return;
-                ca = value;
+                _fan5 = value;
                 RaisePropertyChanged(() => Fan5);
             }
         }
 
-        private int cb;
+        private int _fan6;
         public int Fan6
         {
-            get { return cb; }
+            get { return _fan6; }
             set
             {
-                if (cb == value)
+                if (_fan6 == value)
                     return;
-                cb = value;
+                _fan6 = value;
                 RaisePropertyChanged(() => Fan6);
             }
         }
 
-        private int cc;
+        private int _fan7;
         public int Fan7
         {
-            get { return cc; }
+            get { return _fan7; }
             set
             {
-                if (cc == value)
+                if (_fan7 == value)
                     return;
-                cc = value;
+                _fan7 = value;
                 RaisePropertyChanged(() => Fan7);
             }
         }
 
-        private int cd;
+        private int _fan8;
         public int Fan8
         {
-            get { return cd; }
+            get { return _fan8; }
             set
             {
-                if (cd == value)
+                if (_fan8 == value)
                     return;
-                cd = value;
+                _fan8 = value;
                 RaisePropertyChanged(() => Fan8);
             }
         }
 
-        private bool ce;
+        private bool _rbLowChecked;
         public bool rbLowChecked
         {
-            get { return ce; }
+            get { return _rbLowChecked; }
             set
             {
-                if (ce == value)
+                if (_rbLowChecked == value)
                     return;
-                ce = value;
+                _rbLowChecked = value;
                 RaisePropertyChanged(() => rbLowChecked);
             }
         }
-        private bool cf;
+        private bool _rbMuteChecked;
         public bool rbMuteChecked
         {
-            get { return cf; }
+            get { return _rbMuteChecked; }
             set
             {
-                if (cf == value)
+                if (_rbMuteChecked == value)
                     return;
-                cf = value;
+                _rbMuteChecked = value;
                 RaisePropertyChanged(() => rbMuteChecked);
             }
         }
-        private bool cg;
+        private bool _rbNormalChecked;
         public bool rbNormalChecked
         {
-            get { return cg; }
+            get { return _rbNormalChecked; }
             set
             {
-                if (cg == value)
+                if (_rbNormalChecked == value)
                     return;
-                cg = value;
+                _rbNormalChecked = value;
                 RaisePropertyChanged(() => rbNormalChecked);
             }
         }
-        private bool ch;
+        private bool _rbHighChecked;
         public bool rbHighChecked
         {
-            get { return ch; }
+            get { return _rbHighChecked; }
             set
             {
-                if (ch == value)
+                if (_rbHighChecked == value)
                     return;
-                ch = value;
+                _rbHighChecked = value;
                 RaisePropertyChanged(() => rbHighChecked);
             }
         }
@@ -651,181 +651,181 @@ namespace BRIRIRO.ViewModels
             }
         }
 
-        private int ci;
+        private int _oldFanSpeedIndex;
         public int OldFanSpeedIndex
         {
-            get { return ci; }
+            get { return _oldFanSpeedIndex; }
             set
             {
-                if (ci == value)
+                if (_oldFanSpeedIndex == value)
                     return;
-                ci = value;
+                _oldFanSpeedIndex = value;
                 RaisePropertyChanged(() => OldFanSpeedIndex);
             }
         }
 
 
-        private string cj;
+        private string _fanSpeed1;
         public string FanSpeed1
         {
-            get { return cj; }
+            get { return _fanSpeed1; }
             set
             {
-                if (string.Equals(cj, value, StringComparison.Ordinal))
+                if (string.Equals(_fanSpeed1, value, StringComparison.Ordinal))
                     return;
-                cj = value;
+                _fanSpeed1 = value;
                 RaisePropertyChanged(() => FanSpeed1);
             }
         }
 
 
-        private string ck;
+        private string _fanSpeed2;
         public string FanSpeed2
         {
-            get { return ck; }
+            get { return _fanSpeed2; }
             set
             {
-                if (string.Equals(ck, value, StringComparison.Ordinal))
+                if (string.Equals(_fanSpeed2, value, StringComparison.Ordinal))
                     return;
-                ck = value;
+                _fanSpeed2 = value;
                 RaisePropertyChanged(() => FanSpeed2);
             }
         }
 
 
-        private string cl;
+        private string _fanSpeed3;
         public string FanSpeed3
         {
-            get { return cl; }
+            get { return _fanSpeed3; }
             set
             {
-                if (string.Equals(cl, value, StringComparison.Ordinal))
+                if (string.Equals(_fanSpeed3, value, StringComparison.Ordinal))
                     return;
-                cl = value;
+                _fanSpeed3 = value;
                 RaisePropertyChanged(() => FanSpeed3);
             }
         }
 
 
-        private string cm;
+        private string _fanSpeed4;
         public string FanSpeed4
         {
-            get { return cm; }
+            get { return _fanSpeed4; }
             set
             {
-                if (string.Equals(cm, value, StringComparison.Ordinal))
+                if (string.Equals(_fanSpeed4, value, StringComparison.Ordinal))
                     return;
-                cm = value;
+                _fanSpeed4 = value;
                 RaisePropertyChanged(() => FanSpeed4);
             }
         }
 
 
-        private string cn;
+        private string _fanSpeed5;
         public string FanSpeed5
         {
-            get { return cn; }
+            get { return _fanSpeed5; }
             set
             {
-                if (string.Equals(cn, value, StringComparison.Ordinal))
+                if (string.Equals(_fanSpeed5, value, StringComparison.Ordinal))
                     return;
-                cn = value;
+                _fanSpeed5 = value;
                 RaisePropertyChanged(() => FanSpeed5);
             }
         }
 
 
-        private string co;
+        private string _fanSpeed6;
         public string FanSpeed6
         {
-            get { return co; }
+            get { return _fanSpeed6; }
             set
             {
-                if (string.Equals(co, value, StringComparison.Ordinal))
+                if (string.Equals(_fanSpeed6, value, StringComparison.Ordinal))
                     return;
-                co = value;
+                _fanSpeed6 = value;
                 RaisePropertyChanged(() => FanSpeed6);
             }
         }
 
 
-        private string cp;
+        private string _fanSpeed7;
         public string FanSpeed7
         {
-            get { return cp; }
+            get { return _fanSpeed7; }
             set
             {
-                if (string.Equals(cp, value, StringComparison.Ordinal))
+                if (string.Equals(_fanSpeed7, value, StringComparison.Ordinal))
                     return;
-                cp = value;
+                _fanSpeed7 = value;
                 RaisePropertyChanged(() => FanSpeed7);
             }
         }
 
 
-        private string cq;
+        private string _fanSpeed8;
         public string FanSpeed8
         {
-            get { return cq; }
+            get { return _fanSpeed8; }
             set
             {
-                if (string.Equals(cq, value, StringComparison.Ordinal))
+                if (string.Equals(_fanSpeed8, value, StringComparison.Ordinal))
                     return;
-                cq = value;
+                _fanSpeed8 = value;
                 RaisePropertyChanged(() => FanSpeed8);
             }
         }
 
 
-        private bool cr;
+        private bool _enableColor;
         public bool EnableColor
         {
-            get { return cr; }
+            get { return _enableColor; }
             set
             {
-                if (cr == value)
+                if (_enableColor == value)
                     return;
-                cr = value;
+                _enableColor = value;
                 RaisePropertyChanged(() => EnableColor);
             }
         }
 
-        private bool cs;
+        private bool _enableSpeed;
         public bool EnableSpeed
         {
-            get { return cs; }
+            get { return _enableSpeed; }
             set
             {
-                if (cs == value)
+                if (_enableSpeed == value)
                     return;
-                cs = value;
+                _enableSpeed = value;
                 RaisePropertyChanged(() => EnableSpeed);
             }
         }
 
 
-        private float ct;
+        private float _colorOpacity;
         public float ColorOpacity
         {
-            get { return ct; }
+            get { return _colorOpacity; }
             set
             {
-                if (ct == value)
+                if (_colorOpacity == value)
                     return;
-                ct = value;
+                _colorOpacity = value;
                 RaisePropertyChanged(() => ColorOpacity);
             }
         }
 
-        private float cu;
+        private float _speedOpacity;
         public float SpeedOpacity
         {
-            get { return cu; }
+            get { return _speedOpacity; }
             set
             {
-                if (cu == value)
+                if (_speedOpacity == value)
                     return;
-                cu = value;
+                _speedOpacity = value;
                 RaisePropertyChanged(() => SpeedOpacity);
             }
         }
@@ -918,81 +918,81 @@ namespace BRIRIRO.ViewModels
 
 
 
-        private bool cv;
+        private bool _smartMute;
         public bool SmartMute
         {
-            get { return cv; }
+            get { return _smartMute; }
             set
             {
-                if (cv == value)
+                if (_smartMute == value)
                     return;
-                cv = value;
+                _smartMute = value;
                 RaisePropertyChanged(() => SmartMute);
             }
         }
 
-        private bool cw;
+        private bool _smartNormal;
         public bool SmartNormal
         {
-            get { return cw; }
+            get { return _smartNormal; }
             set
             {
-                if (cw == value)
+                if (_smartNormal == value)
                     return;
-                cw = value;
+                _smartNormal = value;
                 RaisePropertyChanged(() => SmartNormal);
             }
         }
 
 
-        private bool cx;
+        private bool _smartHigh;
         public bool SmartHigh
         {
-            get { return cx; }
+            get { return _smartHigh; }
             set
             {
-                if (cx == value)
+                if (_smartHigh == value)
                     return;
-                cx = value;
+                _smartHigh = value;
                 RaisePropertyChanged(() => SmartHigh);
             }
         }
 
-        private string cy;
+        private string _info;
         public string Info
         {
-            get { return cy; }
+            get { return _info; }
             set
             {
-                if (string.Equals(cy, value, StringComparison.Ordinal))
+                if (string.Equals(_info, value, StringComparison.Ordinal))
                     return;
-                cy = value;
+                _info = value;
                 RaisePropertyChanged(() => Info);
             }
         }
 
-        private string cz;
+        private string _debugInfo;
         public string DebugInfo
         {
-            get { return cz; }
+            get { return _debugInfo; }
             set
             {
-                if (string.Equals(cz, value, StringComparison.Ordinal))
+                if (string.Equals(_debugInfo, value, StringComparison.Ordinal))
                     return;
-                cz = value;
+                _debugInfo = value;
                 RaisePropertyChanged(() => DebugInfo);
             }
         }
 
-        private string da;
+        private string _myText;
         public string MyText
         {
-            get { return da; }
+            get { return _myText; }
             set
             {
-                if (string.Equals(da, value, StringComparison.Ordinal))
+                if (string.Equals(_myText, value, StringComparison.Ordinal))
                     return;
-                da = value;
+                _myText = value;
                 RaisePropertyChanged(() => MyText);
             }
         }
@@ -1026,68 +1026,68 @@ namespace BRIRIRO.ViewModels
             }
         }
 
-        private ImageSource db;
+        private ImageSource _imgBg;
         public ImageSource ImgBg
         {
-            get { return db; }
+            get { return _imgBg; }
             set
             {
-                if (Equals(db, value))
+                if (Equals(_imgBg, value))
                     return;
-                db = value;
+                _imgBg = value;
                 RaisePropertyChanged(() => ImgBg);
             }
         }
 
-        private int dc;
+        private int _cpuTemp;
         public int CpuTemp
         {
-            get { return dc; }
+            get { return _cpuTemp; }
             set
             {
-                if (dc == value)
+                if (_cpuTemp == value)
                     return;
-                dc = value;
+                _cpuTemp = value;
                 RaisePropertyChanged(() => CpuTemp);
             }
         }
 
-        private int dd;
+        private int _gpuTemp;
         public int GpuTemp
         {
-            get { return dd; }
+            get { return _gpuTemp; }
             set
             {
-                if (dd == value)
+                if (_gpuTemp == value)
                     return;
-                dd = value;
+                _gpuTemp = value;
                 RaisePropertyChanged(() => GpuTemp);
             }
         }
 
 
-        private int de;
+        private int _hddTemp;
         public int HddTemp
         {
-            get { return de; }
+            get { return _hddTemp; }
             set
             {
-                if (de == value)
+                if (_hddTemp == value)
                     return;
-                de = value;
+                _hddTemp = value;
                 RaisePropertyChanged(() => HddTemp);
             }
         }
 
-        private List<MyModel> df;
+        private List<MyModel> _myModels;
         public List<MyModel> MyModels
         {
-            get { return df; }
+            get { return _myModels; }
             set
             {
-                if (Equals(df, value))
+                if (Equals(_myModels, value))
                     return;
-                df = value;
+                _myModels = value;
                 RaisePropertyChanged(() => MyModels);
             }
         }
@@ -1120,15 +1120,15 @@ namespace BRIRIRO.ViewModels
             }
         }
 
-        private int dg;
+        private int _brightness;
         public int Brightness
         {
-            get { return dg; }
+            get { return _brightness; }
             set
             {
-                if (dg == value)
+                if (_brightness == value)
                     return;
-                dg = value;
+                _brightness = value;
                 RaisePropertyChanged(() => Brightness);
             }
         }
@@ -1204,15 +1204,15 @@ namespace BRIRIRO.ViewModels
             }
         }
 
-        private ICommand dh;
+        private ICommand _languageCommand;
         public ICommand LanguageCommand
         {
-            get { return dh; }
+            get { return _languageCommand; }
             set
             {
-                if (Equals(dh, value))
+                if (Equals(_languageCommand, value))
                     return;
-                dh = value;
+                _languageCommand = value;
                 RaisePropertyChanged(() => LanguageCommand);
             }
         }
@@ -1249,15 +1249,15 @@ namespace BRIRIRO.ViewModels
 
 
 
-        private ICommand di;
+        private ICommand _tabSystemCommand;
         public ICommand TabSystemCommand
         {
-            get { return di; }
+            get { return _tabSystemCommand; }
             set
             {
-                if (Equals(di, value))
+                if (Equals(_tabSystemCommand, value))
                     return;
-                di = value;
+                _tabSystemCommand = value;
                 RaisePropertyChanged(() => TabSystemCommand); ;
             }
         }
@@ -1268,15 +1268,15 @@ namespace BRIRIRO.ViewModels
             IsSmartWarningShowed = false;
         }
 
-        private ICommand dj;
+        private ICommand _tabLightCommand;
         public ICommand TabLightCommand
         {
-            get { return dj; }
+            get { return _tabLightCommand; }
             set
             {
-                if (Equals(dj, value))
+                if (Equals(_tabLightCommand, value))
                     return;
-                dj = value;
+                _tabLightCommand = value;
                 RaisePropertyChanged(() => TabLightCommand); ;
             }
         }
@@ -1287,15 +1287,15 @@ namespace BRIRIRO.ViewModels
             IsSmartWarningShowed = IsSmart;
         }
 
-        private ICommand dk;
+        private ICommand _tabFanCommand;
         public ICommand TabFanCommand
         {
-            get { return dk; }
+            get { return _tabFanCommand; }
             set
             {
-                if (Equals(dk, value))
+                if (Equals(_tabFanCommand, value))
                     return;
-                dk = value;
+                _tabFanCommand = value;
                 RaisePropertyChanged(() => TabFanCommand); ;
             }
         }
@@ -1308,15 +1308,15 @@ namespace BRIRIRO.ViewModels
             Send(new FanStatus());
         }
 
-        private ICommand dl;
+        private ICommand _tabQsmartCommand;
         public ICommand TabQsmartCommand
         {
-            get { return dl; }
+            get { return _tabQsmartCommand; }
             set
             {
-                if (Equals(dl, value))
+                if (Equals(_tabQsmartCommand, value))
                     return;
-                dl = value;
+                _tabQsmartCommand = value;
                 RaisePropertyChanged(() => TabQsmartCommand); ;
             }
         }
@@ -1328,15 +1328,15 @@ namespace BRIRIRO.ViewModels
         }
 
 
-        private ICommand dm;
+        private ICommand _minCommand;
         public ICommand MinCommand
         {
-            get { return dm; }
+            get { return _minCommand; }
             set
             {
-                if (Equals(dm, value))
+                if (Equals(_minCommand, value))
                     return;
-                dm = value;
+                _minCommand = value;
                 RaisePropertyChanged(() => MinCommand);
             }
         }
@@ -1347,15 +1347,15 @@ namespace BRIRIRO.ViewModels
         }
 
 
-        private ICommand dn;
+        private ICommand _closeCommand;
         public ICommand CloseCommand
         {
-            get { return dn; }
+            get { return _closeCommand; }
             set
             {
-                if (Equals(dn, value))
+                if (Equals(_closeCommand, value))
                     return;
-                dn = value;
+                _closeCommand = value;
                 RaisePropertyChanged(() => CloseCommand); ;
             }
         }
@@ -1375,15 +1375,15 @@ namespace BRIRIRO.ViewModels
         }
 
 
-        private ICommand dp;
+        private ICommand _informationCommand;
         public ICommand InformationCommand
         {
-            get { return dp; }
+            get { return _informationCommand; }
             set
             {
-                if (Equals(dp, value))
+                if (Equals(_informationCommand, value))
                     return;
-                dp = value;
+                _informationCommand = value;
                 RaisePropertyChanged(() => InformationCommand); ;
             }
         }
@@ -1396,15 +1396,15 @@ namespace BRIRIRO.ViewModels
             MessageBox.Show("版本信息是(" + AppVer + ")-(" + Version + ")");
         }
 
-        private ICommand dq;
+        private ICommand _lowCommand;
         public ICommand LowCommand
         {
-            get { return dq; }
+            get { return _lowCommand; }
             set
             {
-                if (Equals(dq, value))
+                if (Equals(_lowCommand, value))
                     return;
-                dq = value;
+                _lowCommand = value;
                 RaisePropertyChanged(() => LowCommand);
             }
         }
@@ -1421,15 +1421,15 @@ namespace BRIRIRO.ViewModels
             }
         }
 
-        private ICommand dr;
+        private ICommand _muteCommand;
         public ICommand MuteCommand
         {
-            get { return dr; }
+            get { return _muteCommand; }
             set
             {
-                if (Equals(dr, value))
+                if (Equals(_muteCommand, value))
                     return;
-                dr = value;
+                _muteCommand = value;
                 RaisePropertyChanged(() => MuteCommand);
             }
         }
@@ -1444,15 +1444,15 @@ namespace BRIRIRO.ViewModels
             }
         }
 
-        private ICommand ds;
+        private ICommand _normalCommand;
         public ICommand NormalCommand
         {
-            get { return ds; }
+            get { return _normalCommand; }
             set
             {
-                if (Equals(ds, value))
+                if (Equals(_normalCommand, value))
                     return;
-                ds = value;
+                _normalCommand = value;
                 RaisePropertyChanged(() => NormalCommand);
             }
         }
@@ -1467,15 +1467,15 @@ namespace BRIRIRO.ViewModels
             }
         }
 
-        private ICommand dt;
+        private ICommand _highCommand;
         public ICommand HighCommand
         {
-            get { return dt; }
+            get { return _highCommand; }
             set
             {
-                if (Equals(dt, value))
+                if (Equals(_highCommand, value))
                     return;
-                dt = value;
+                _highCommand = value;
                 RaisePropertyChanged(() => HighCommand);
             }
         }
@@ -2334,15 +2334,15 @@ namespace BRIRIRO.ViewModels
         bool rePutIn_ = false;
 
         #region Defines
-        string du;
+        string _usbStateImagePath;
         public string UsbStateImagePath
         {
-            get { return du; }
+            get { return _usbStateImagePath; }
             set
             {
-                if (string.Equals(du, value, StringComparison.Ordinal))
+                if (string.Equals(_usbStateImagePath, value, StringComparison.Ordinal))
                     return;
-                du = value;
+                _usbStateImagePath = value;
                 RaisePropertyChanged(() => UsbStateImagePath);
             }
         }
