@@ -1909,9 +1909,9 @@ namespace BRIRIRO.ViewModels
             get
             {
                 var assembly = System.Reflection.Assembly.GetExecutingAssembly();
-                var appVer = System.Diagnostics.FileVersionInfo.GetVersionInfo(assembly.Location).FileVersion;
-                var fileVer = assembly.GetName().Version.ToString();
-                return "app ver:" + fileVer + " - file ver:" + appVer;
+                var fileVer = System.Diagnostics.FileVersionInfo.GetVersionInfo(assembly.Location).FileVersion;
+                var appVer = assembly.GetName().Version.ToString();
+                return "app ver:" + appVer + " - file ver:" + fileVer;
             }
         }
 
@@ -2028,8 +2028,8 @@ namespace BRIRIRO.ViewModels
             });
             _protocol.Register(cmdFan);
 
-            UnpackVersion cmdVesion = new UnpackVersion();
-            cmdVesion.Work = new DelegateCommand(o =>
+            UnpackVersion cmdVersion = new UnpackVersion();
+            cmdVersion.Work = new DelegateCommand(o =>
             {
                 byte[] result = o as byte[];
                 if (result != null)
@@ -2051,7 +2051,7 @@ namespace BRIRIRO.ViewModels
                     Version = str;
                 }
             });
-            _protocol.Register(cmdVesion);
+            _protocol.Register(cmdVersion);
 
             // Background sender: coalesces bursts of queued packets so only the newest of a run of
             // one kind reaches the device. After the queue first becomes non-empty it waits 100 ms,
@@ -2142,14 +2142,14 @@ namespace BRIRIRO.ViewModels
                 // not closed through CloseCommand.
                 SaveDefaultProfile();
 
-                foreach (IHardware hareware in computer.Hardware)
+                foreach (IHardware hardware in computer.Hardware)
                 {
-                    hareware.Update();
-                    foreach (var sensor in hareware.Sensors)
+                    hardware.Update();
+                    foreach (var sensor in hardware.Sensors)
                     {
                         if (sensor.SensorType == (SensorType.Temperature))
                         {
-                            if (hareware.HardwareType == HardwareType.CPU)
+                            if (hardware.HardwareType == HardwareType.CPU)
                             {
                                 var temp = sensor.Value;
                                 // Readings of zero, negative or missing are skipped, which keeps
@@ -2160,7 +2160,7 @@ namespace BRIRIRO.ViewModels
                                     CpuTemp = ((int)Convert.ToInt32(temp));
                                 }
                             }
-                            else if (hareware.HardwareType == HardwareType.GpuAti)
+                            else if (hardware.HardwareType == HardwareType.GpuAti)
                             {
                                 var temp = sensor.Value;
                                 if (temp > 0f)
@@ -2168,7 +2168,7 @@ namespace BRIRIRO.ViewModels
                                     GpuTemp = ((int)Convert.ToInt32(temp));
                                 }
                             }
-                            else if (hareware.HardwareType == HardwareType.GpuNvidia)
+                            else if (hardware.HardwareType == HardwareType.GpuNvidia)
                             {
                                 var temp = sensor.Value;
                                 if (temp > 0f)
@@ -2176,7 +2176,7 @@ namespace BRIRIRO.ViewModels
                                     GpuTemp = ((int)Convert.ToInt32(temp));
                                 }
                             }
-                            else if (hareware.HardwareType == HardwareType.HDD)
+                            else if (hardware.HardwareType == HardwareType.HDD)
                             {
                                 var temp = sensor.Value;
                                 if (temp > 0f)
@@ -2261,7 +2261,7 @@ namespace BRIRIRO.ViewModels
             }));
         }
 
-        int TestCount = 0;
+        int attemptedWrites = 0;
         /// <summary>
         /// Hands the write to the ordered thread pool so USB I/O stays off the caller's thread. Any
         /// exception is shown in a message box and then rethrown on the pool thread.
@@ -2272,7 +2272,7 @@ namespace BRIRIRO.ViewModels
             {
                 // Counts attempted writes, successful or not. The count appears only in the error
                 // message.
-                TestCount++;
+                attemptedWrites++;
 
                 IPack myPack = obj as IPack;
 
@@ -2284,7 +2284,7 @@ namespace BRIRIRO.ViewModels
                     // failed write is silent here.
                     if (_hid.Write(report) == HID.error_e.SUCCESS)
                     {
-                        count++;
+                        successfulWrites++;
 
                         string message = DataHelper.Instance.ByteArrayToString(myPack.ToData());
                         Info = "发送: " + message + " _ " + DateTime.Now.ToLongTimeString();
@@ -2294,14 +2294,14 @@ namespace BRIRIRO.ViewModels
                 }
                 catch (Exception e)
                 {
-                    MessageBox.Show(string.Format("error Count : {0} , {1}", TestCount, e.Message));
+                    MessageBox.Show(string.Format("error Count : {0} , {1}", attemptedWrites, e.Message));
                     throw;
                 }
             }, p);
         }
 
         private IntPtr _myHidPtr;
-        private int count = 0;
+        private int successfulWrites = 0;
         private Protocol _protocol;
 
 
@@ -2331,7 +2331,7 @@ namespace BRIRIRO.ViewModels
         { get { return ushort.Parse(VID, System.Globalization.NumberStyles.HexNumber); } }
         private ushort U16_PID
         { get { return ushort.Parse(PID, System.Globalization.NumberStyles.HexNumber); } }
-        bool rePutIn_ = false;
+        bool _isPluggedIn = false;
 
         #region Defines
         string _usbStateImagePath;
@@ -2388,16 +2388,16 @@ namespace BRIRIRO.ViewModels
                         // The version is requested only on the first insertion after a removal, so
                         // duplicate creation events for the same plug-in do not repeat the
                         // request.
-                        if (!rePutIn_)
+                        if (!_isPluggedIn)
                         {
-                            rePutIn_ = true;
+                            _isPluggedIn = true;
                             Send(new VersionCmd());
                         }
                     }
                     else if (e.NewEvent.ClassPath.ClassName == "__InstanceDeletionEvent")
                     {
                         UsbStateImagePath = "Assets/Images/UsbDisconnect.png";
-                        rePutIn_ = false;
+                        _isPluggedIn = false;
                     }
                 }
             }
