@@ -64,7 +64,7 @@ namespace BRIRIRO.ViewModels
                 if (string.Equals(_language, value, StringComparison.Ordinal))
                     return;
                 _language = value;
-                RaisePropertyChanged(() => Language); ;
+                RaisePropertyChanged(() => Language);
             }
         }
 
@@ -104,7 +104,7 @@ namespace BRIRIRO.ViewModels
                 if (_isMusicModeChecked == value)
                     return;
                 _isMusicModeChecked = value;
-                RaisePropertyChanged(() => IsMusicModeChecked); ;
+                RaisePropertyChanged(() => IsMusicModeChecked);
 
                 // Entering music mode greys out the effect controls and sends light mode 0x10 with
                 // the current colour and speed before audio capture starts.
@@ -851,7 +851,7 @@ namespace BRIRIRO.ViewModels
                 // level saved in OldFanSpeedIndex.
                 if (!_isSmart)
                 {
-                    SetQSmartFanStatus((byte)(0));
+                    SetQSmartFanStatus(0);
 
                     if (tempDisableMusic)
                     {
@@ -1180,7 +1180,7 @@ namespace BRIRIRO.ViewModels
                     return;
 
                 _hexColorValue = value;
-                RaisePropertyChanged(() => HexColorValue); ;
+                RaisePropertyChanged(() => HexColorValue);
                 // The value must hold at least six hex characters as RRGGBB. For example "1CBFF4"
                 // gives r=28, g=191, b=244. A shorter string throws in Substring, and this happens
                 // after the new value is already stored and announced.
@@ -1258,7 +1258,7 @@ namespace BRIRIRO.ViewModels
                 if (Equals(_tabSystemCommand, value))
                     return;
                 _tabSystemCommand = value;
-                RaisePropertyChanged(() => TabSystemCommand); ;
+                RaisePropertyChanged(() => TabSystemCommand);
             }
         }
 
@@ -1277,7 +1277,7 @@ namespace BRIRIRO.ViewModels
                 if (Equals(_tabLightCommand, value))
                     return;
                 _tabLightCommand = value;
-                RaisePropertyChanged(() => TabLightCommand); ;
+                RaisePropertyChanged(() => TabLightCommand);
             }
         }
 
@@ -1296,7 +1296,7 @@ namespace BRIRIRO.ViewModels
                 if (Equals(_tabFanCommand, value))
                     return;
                 _tabFanCommand = value;
-                RaisePropertyChanged(() => TabFanCommand); ;
+                RaisePropertyChanged(() => TabFanCommand);
             }
         }
 
@@ -1317,7 +1317,7 @@ namespace BRIRIRO.ViewModels
                 if (Equals(_tabQsmartCommand, value))
                     return;
                 _tabQsmartCommand = value;
-                RaisePropertyChanged(() => TabQsmartCommand); ;
+                RaisePropertyChanged(() => TabQsmartCommand);
             }
         }
 
@@ -1356,7 +1356,7 @@ namespace BRIRIRO.ViewModels
                 if (Equals(_closeCommand, value))
                     return;
                 _closeCommand = value;
-                RaisePropertyChanged(() => CloseCommand); ;
+                RaisePropertyChanged(() => CloseCommand);
             }
         }
 
@@ -1384,7 +1384,7 @@ namespace BRIRIRO.ViewModels
                 if (Equals(_informationCommand, value))
                     return;
                 _informationCommand = value;
-                RaisePropertyChanged(() => InformationCommand); ;
+                RaisePropertyChanged(() => InformationCommand);
             }
         }
 
@@ -1493,9 +1493,9 @@ namespace BRIRIRO.ViewModels
         public byte ConvertSmart(bool smart)
         {
             if (smart)
-                return (byte)(1);
+                return 1;
             else
-                return (byte)(0);
+                return 0;
         }
         #endregion
 
@@ -1523,8 +1523,7 @@ namespace BRIRIRO.ViewModels
             if (!string.IsNullOrEmpty(strEffectIndex))
             {
                 // int.Parse throws on a stored value that is not a number.
-                int iEffectIndex = int.Parse(strEffectIndex);
-                EffectIndex = iEffectIndex;
+                EffectIndex = int.Parse(strEffectIndex);
             }
 
             string strSpeed =
@@ -1620,12 +1619,12 @@ namespace BRIRIRO.ViewModels
         private void SampleChannel_PreVolumeMeter(object sender, StreamVolumeEventArgs e)
         {
             // The peak of the first channel is scaled to 0..100. For example 0.734 becomes 73. A
-            // peak above 1.0 above 2.55 makes Convert.ToByte throw.
+            // peak above 2.55 makes Convert.ToByte throw.
             double v = Math.Floor(e.MaxSampleValues[0] * 100);
             log.Debug(string.Format("v: {0}", v));
             byte val = Convert.ToByte(v);
 
-            Send(new MusicModeCmd((byte)2, new byte[] { 0x00, val }));
+            Send(new MusicModeCmd(2, new byte[] { 0x00, val }));
         }
 
         private void CaptureInstance_RecordingStopped(object sender, NAudio.Wave.StoppedEventArgs e)
@@ -1649,7 +1648,7 @@ namespace BRIRIRO.ViewModels
             else
             {
                 //send off command
-                Send(new MusicModeCmd((byte)0));
+                Send(new MusicModeCmd(0));
             }
         }
 
@@ -1659,7 +1658,7 @@ namespace BRIRIRO.ViewModels
         /// </summary>
         private void OnMusicModeStopClicked()
         {
-            Send(new MusicModeCmd((byte)0));
+            Send(new MusicModeCmd(0));
             CaptureInstance?.StopRecording();
         }
         private void LoadDefaultLanguage()
@@ -1917,8 +1916,7 @@ namespace BRIRIRO.ViewModels
 
         private byte GetMode()
         {
-            byte iMode = (byte)(EffectIndex + 1); ;
-            return iMode;
+            return (byte)(EffectIndex + 1);
         }
 
         public bool Init()
@@ -2012,7 +2010,7 @@ namespace BRIRIRO.ViewModels
                             log.Debug(string.Format( "recv: {0}",btnStatus));
                             if (!IsSmart)
                             {
-                                FanSpeedIndex = (btnStatus);
+                                FanSpeedIndex = btnStatus;
                             }
 
                         }));
@@ -2101,7 +2099,7 @@ namespace BRIRIRO.ViewModels
             System.Threading.Thread.Sleep(100);
             // The backing field is set directly, so the tab-switch handler does not run before the
             // language and images are loaded.
-            _tabIndex = 0;
+            _tabIndex = INDEX_SYS;
             for (int i = 1; i <= 8; i++)
             {
                 // Speed -1 makes StrSpeed show "---", and status 0 hides every fan icon until the
@@ -2157,7 +2155,7 @@ namespace BRIRIRO.ViewModels
                                 // last one enumerated wins.
                                 if (temp > 0f)
                                 {
-                                    CpuTemp = ((int)Convert.ToInt32(temp));
+                                    CpuTemp = Convert.ToInt32(temp);
                                 }
                             }
                             else if (hardware.HardwareType == HardwareType.GpuAti)
@@ -2165,7 +2163,7 @@ namespace BRIRIRO.ViewModels
                                 var temp = sensor.Value;
                                 if (temp > 0f)
                                 {
-                                    GpuTemp = ((int)Convert.ToInt32(temp));
+                                    GpuTemp = Convert.ToInt32(temp);
                                 }
                             }
                             else if (hardware.HardwareType == HardwareType.GpuNvidia)
@@ -2173,7 +2171,7 @@ namespace BRIRIRO.ViewModels
                                 var temp = sensor.Value;
                                 if (temp > 0f)
                                 {
-                                    GpuTemp = ((int)Convert.ToInt32(temp));
+                                    GpuTemp = Convert.ToInt32(temp);
                                 }
                             }
                             else if (hardware.HardwareType == HardwareType.HDD)
@@ -2181,7 +2179,7 @@ namespace BRIRIRO.ViewModels
                                 var temp = sensor.Value;
                                 if (temp > 0f)
                                 {
-                                    HddTemp = ((int)Convert.ToInt32(temp));
+                                    HddTemp = Convert.ToInt32(temp);
                                 }
                             }
                         }
@@ -2365,7 +2363,7 @@ namespace BRIRIRO.ViewModels
         private bool CheckDeviceOnline()
         {
             List<string> result = new List<string>();
-            HID.Hid.GetDeviceSerialList(U16_VID, U16_PID, PRODUCT_STRING, 0, ref result);
+            HID.Hid.GetDeviceSerialList(U16_VID, U16_PID, PRODUCT_STRING, INTERFACE_NUMBER, ref result);
             return result.Count > 0;
         }
 
@@ -2373,8 +2371,7 @@ namespace BRIRIRO.ViewModels
 
         void USBEventHandler(Object sender, EventArrivedEventArgs e)
         {
-            USBControllerDevice[] USBControllerDevices;
-            USBControllerDevices = USB.WhoUSBControllerDevice(e);
+            USBControllerDevice[] USBControllerDevices = USB.WhoUSBControllerDevice(e);
             // Reacts only to events whose dependent device string contains "VID_0483&PID_5750".
             for (int i = 0; i <= USBControllerDevices.Length - 1; i++)
             {
@@ -2405,11 +2402,8 @@ namespace BRIRIRO.ViewModels
 
         bool OpenDevice()
         {
-            ushort vid, pid;
-            vid = Convert.ToUInt16(VID, 16);
-            pid = Convert.ToUInt16(PID, 16);
             // A handle of -1 means the open failed.
-            if ((_myHidPtr = _hid.OpenDevice(vid, pid, PRODUCT_STRING, 0)) != (IntPtr)(-1))
+            if ((_myHidPtr = _hid.OpenDevice(U16_VID, U16_PID, PRODUCT_STRING, INTERFACE_NUMBER)) != (IntPtr)(-1))
             {
                 return true;
             }
